@@ -1,0 +1,56 @@
+namespace DynamoBIMCookbook{
+    using System.Collections.Generic;
+    using System.Linq;
+    using Autodesk.DesignScript.Runtime;
+    using Orient.Client;
+
+    public class PostProcessingObject{
+
+            public PostProcessingObject(){
+            }
+            [MultiReturnAttribute(new[] { "ProcessedObjects", "Errors"})]
+            public static Dictionary<string, object> ByModel(ProcessedModel Model){
+                // Only unprocessed vertices of class PObject reachable through HasPModel edges
+                // from the model are loaded.
+                var query = $"select from( traverse out(\"{EdgeClassNames.HasPModel}\") from {Model.RID}) " +
+                              $"where {PropertyNames.Processed} = false and @class = \"{VertexClassNames.PObject}\"";
+                var rawObjects = Model.Owner.Database.Query(query);
+                var pObjects = new List<ProcessedObject>();
+                var errors = new List<string>();
+                foreach (var rawObject in rawObjects)
+                {
+                    query =
+                        $"traverse out(\"{EdgeClassNames.BasedOnRecipe}\") from {rawObject.ORID.RID}";
+                    var rawObjectRecipe = Model.Owner.Database.Query(query);
+
+                    // An empty traverse result produces the "ProcessedModel missing" error below,
+                    // while a result holding only the dropped first record produces the "no
+                    // recipe" error.
+                    if (rawObjectRecipe.Count > 0)
+                    {
+                        // An OrientDB traverse returns its start record first, so element 0 is
+                        // normally the object itself; it is dropped only when its class matches
+                        // PModel, and whatever then sits at index 0 is taken as the recipe.
+                        if (rawObjectRecipe[0].OClassName == VertexClassNames.PModel)
+                            rawObjectRecipe.RemoveAt(0);
+                        if (rawObjectRecipe.Count == 0)
+                        {
+                            errors.Add($"{rawObject.ORID.RID} has no recipe in database");
+                            continue;
+                        }
+                        var recipe = new Recipe(Model.Owner, rawObjectRecipe[0]);
+                        var pObject = new ProcessedObject(Model,recipe,rawObject);
+                        pObjects.Add(pObject);
+                    }
+
+                    else
+                    {
+                        errors.Add($"ProcessedModel {rawObject.ORID.RID} missing in database");
+                    }
+                }
+                // Keys must match the MultiReturnAttribute names so Dynamo maps them to the node's
+                // outputs.
+                return new Dictionary<string, object>(){ { "ProcessedObjects", pObjects },  { "Errors", errors } };
+            }
+    }
+}

@@ -5,18 +5,11 @@ using System.Linq;
 using Orient.Client;
 using Orient.Client.API.Types;
 using Newtonsoft.Json;
-using Dynamo.Graph.Nodes;
-using Dynamo.Logging;
-using Dynamo.Models;
 using OfficeOpenXml;
 using OfficeOpenXml.Style;
-using ExcelUtilities;
-using Dynamo.ViewModels;
 using System.Linq.Expressions;
-using DynamoServices;
 using Autodesk.DesignScript.Runtime;
 using System.Security.Cryptography;
-using Autodesk.DesignScript.Geometry;
 using System.Reflection.Metadata;
 
 namespace DynamoBIMCookbook
@@ -115,7 +108,7 @@ namespace DynamoBIMCookbook
 
         public static Book ByROCOForRevit()
         {
-            return Book.ByName(DatabaseConsts.ROCOBase, "cookbook-db.example", 2424, "dymano", "<database-password>", "RVT");
+            return Book.ByName(DatabaseConsts.SELLEVELBase, "cookbook-db.example", 2424, "dymano", "<database-password>", "RVT");
         }
 
         public static Book BySelmelioForRevit()
@@ -125,14 +118,12 @@ namespace DynamoBIMCookbook
 
         public static Book ByROCOForC3D()
         {
-            // Passes "RVT", so this builds the same book as ByROCOForRevit.
-            return Book.ByName(DatabaseConsts.ROCOBase, "cookbook-db.example", 2424, "dymano", "<database-password>", "RVT");
+            return Book.ByName(DatabaseConsts.SELLEVELBase, "cookbook-db.example", 2424, "dymano", "<database-password>", "C3D");
         }
 
         public static Book BySelmelioForC3D()
         {
-            // Passes "RVT", so this builds the same book as BySelmelioForRevit.
-            return Book.ByName(DatabaseConsts.SelmelioBase, "cookbook-db.example", 2424, "dymano", "<database-password>", "RVT");
+            return Book.ByName(DatabaseConsts.SelmelioBase, "cookbook-db.example", 2424, "dymano", "<database-password>", "C3D");
 
         }
 

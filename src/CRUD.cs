@@ -3,15 +3,9 @@ using System.Collections.Generic;
 using Orient.Client;
 using Orient.Client.API.Types;
 using Newtonsoft.Json;
-using Dynamo.Graph.Nodes;
-using Dynamo.Logging;
-using Dynamo.Models;
 using OfficeOpenXml;
 using OfficeOpenXml.Style;
-using ExcelUtilities;
-using Dynamo.ViewModels;
 using System.Linq.Expressions;
-using DynamoServices;
 using Autodesk.DesignScript.Runtime;
 using System.Security.Cryptography;
 

@@ -2,13 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Orient.Client;
-using Autodesk.DesignScript.Geometry;
 using Newtonsoft.Json;
 using Autodesk.DesignScript.Runtime;
 using org.mariuszgromada.math.mxparser;
 using System.Data;
 using System.Security.Cryptography;
-using Dynamo.Graph.Nodes;
 
 namespace DynamoBIMCookbook
 {
@@ -156,8 +154,6 @@ namespace DynamoBIMCookbook
                 {
                     Calculation = new Calculation(Book, Definition);
 
-                    // Edges created here carry no VarInFor property, unlike those from the update
-                    // path; ByModel reads that property when it loads the calculation.
                     foreach (CalculationParameter CalculationParameter in Definition.CalculationParameters)
                     {
                         // Looks up parameters by name only; zero matches or more than one are
@@ -174,6 +170,7 @@ namespace DynamoBIMCookbook
                                 OEdge edgeHasParam = Book.Database.Create.Edge(EdgeClassNames.HasParam).
                                     From(Calculation.ORID).
                                     To(resultParameters[0].ORID).
+                                    Set(PropertyNames.VarInFor, CalculationParameter.ParamInFormula).
                                     Run();
                             } catch(Exception ex)
                             {

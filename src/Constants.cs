@@ -30,6 +30,7 @@ namespace DynamoBIMCookbook
         internal static string Recipe = "Recipes";
         internal static string RevitParams = "RevitSharedParameters";
         internal static string PModel = "ProcessedModels";
+        internal static string PDoc = "ProcessedDocuments";
         internal static string PGroup = "ProcessedGroups";
         internal static string PRecipe = "ProcessedRecipes";
         internal static string PObject = "ProcessedObjects";
@@ -63,6 +64,7 @@ namespace DynamoBIMCookbook
         internal static string RecipeParameter = "UsesRecipeParameter";
         internal static string HasNewVersion = "HasNewVersion";
         internal static string HasPModel = "HasPModel";
+        internal static string HasDocument = "HasDocument";
         internal static string HasPObject = "HasPObject";
         internal static string HasPRecipe = "HasPRecipe";
         internal static string HasPIngredient = "HasPIngredient";
@@ -79,6 +81,12 @@ namespace DynamoBIMCookbook
     }
     static class PropertyNames
     {
+        /// <summary>
+        /// The fields in which a record carries its own id and class.
+        /// </summary>
+        internal static string ORID = "@ORID";
+        internal static string Class = "@OClassName";
+        internal static string Id = "Id";
         internal static string Name = "Name";
         internal static string Desc = "Description";
         internal static string RecipeCode = "RecipeCode";

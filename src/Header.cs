@@ -286,9 +286,8 @@ namespace DynamoBIMCookbook
                 {
                     if (definition.HeaderLinkORID == "_" && definition.HeaderLink == "_")
                     {
-                        // A root header is linked from the template with a HeaderLink edge, even
-                        // though the cleanup above looked for TemplateLink edges.
-                        Book.Database.Create.Edge(EdgeClassNames.HeaderLink).From(definition.TemplateORID).To(hHeader.ORID).Run();
+                        // A root header is linked from the template with a TemplateLink edge.
+                        Book.Database.Create.Edge(EdgeClassNames.TemplateLink).From(definition.TemplateORID).To(hHeader.ORID).Run();
                     }
                     else
                     {
@@ -308,8 +307,9 @@ namespace DynamoBIMCookbook
                         }
                         else
                         {
-                            ORID oParent = new ORID(definition.TemplateORID);
-                            Book.Database.Create.Edge(EdgeClassNames.TemplateLink).From(oParent).To(hHeader.ORID).Run();
+                            // Otherwise the parent header is named by its ORID in HeaderLinkORID.
+                            ORID oParent = new ORID(definition.HeaderLinkORID);
+                            Book.Database.Create.Edge(EdgeClassNames.HeaderLink).From(oParent).To(hHeader.ORID).Run();
                         }
                     }
                 }

@@ -10,9 +10,9 @@ namespace DynamoBIMCookbook{
             }
             [MultiReturnAttribute(new[] { "ProcessedObjects", "Errors"})]
             public static Dictionary<string, object> ByModel(ProcessedModel Model){
-                // Only unprocessed vertices of class PObject reachable through HasPModel edges
+                // Only unprocessed vertices of class PObject reachable through HasPObject edges
                 // from the model are loaded.
-                var query = $"select from( traverse out(\"{EdgeClassNames.HasPModel}\") from {Model.RID}) " +
+                var query = $"select from( traverse out(\"{EdgeClassNames.HasPObject}\") from {Model.RID}) " +
                               $"where {PropertyNames.Processed} = false and @class = \"{VertexClassNames.PObject}\"";
                 var rawObjects = Model.Owner.Database.Query(query);
                 var pObjects = new List<ProcessedObject>();
@@ -28,10 +28,9 @@ namespace DynamoBIMCookbook{
                     // recipe" error.
                     if (rawObjectRecipe.Count > 0)
                     {
-                        // An OrientDB traverse returns its start record first, so element 0 is
-                        // normally the object itself; it is dropped only when its class matches
-                        // PModel, and whatever then sits at index 0 is taken as the recipe.
-                        if (rawObjectRecipe[0].OClassName == VertexClassNames.PModel)
+                        // An OrientDB traverse returns its start record first, the object itself;
+                        // it is dropped, and whatever then sits at index 0 is taken as the recipe.
+                        if (rawObjectRecipe[0].OClassName == VertexClassNames.PObject)
                             rawObjectRecipe.RemoveAt(0);
                         if (rawObjectRecipe.Count == 0)
                         {
@@ -39,7 +38,7 @@ namespace DynamoBIMCookbook{
                             continue;
                         }
                         var recipe = new Recipe(Model.Owner, rawObjectRecipe[0]);
-                        var pObject = new ProcessedObject(Model,recipe,rawObject);
+                        var pObject = new ProcessedObject(Model, rawObject);
                         pObjects.Add(pObject);
                     }
 

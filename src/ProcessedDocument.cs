@@ -65,6 +65,7 @@ namespace DynamoBIMCookbook
                 newPdoc.Set(PropertyNames.DesignPhase, DesignPhase);
                 // Run sends the create command; the returned document becomes the wrapped vertex.
                 _vertex = newPdoc.Run();
+                Owner.Database.Create.Edge(EdgeClassNames.HasDocument).From(Owner.ORID).To(_vertex.ORID).Run();
             }
         }
 
@@ -82,8 +83,8 @@ namespace DynamoBIMCookbook
             // Backslashes are doubled before quotes are escaped, so the backslash added for a
             // quote is not doubled again. A null FileGuid searches for an empty string.
             var escapedFileGuid = (FileGuid ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"");
-            var searchForPdoc = "select from (traverse out(" + EdgeClassNames.HasDocument + ") " +
-                                 " where " + PropertyNames.FileGuid + " =\"" + escapedFileGuid + "\")";
+            var searchForPdoc = "select from (traverse out(" + EdgeClassNames.HasDocument + ") from " + Book.RID + ")" +
+                                 " where " + PropertyNames.FileGuid + " =\"" + escapedFileGuid + "\"";
             List<ODocument> searchResults = Book.Database.Query(searchForPdoc);
             if (searchResults.Count == 0) //if Results is empty, no ProcessedDocuments exist with the same FileGuid; create a new ProcessedDocument 
             {

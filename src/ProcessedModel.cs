@@ -188,6 +188,7 @@ namespace DynamoBIMCookbook
                         foreach (Recipe recipe in processedGroup.ConnectedRecipes)
                         {
                             ProcessedRecipe processedRecipe = new ProcessedRecipe(processedGroup, recipe, "Calculation");
+                            processedRecipes.Add(processedRecipe);
 
                             
                             //Sourcing the objects needs dynamo, not possible in cpp
@@ -270,10 +271,10 @@ namespace DynamoBIMCookbook
                             
 
 
-                            // processedIngredients is replaced for every recipe. The returned list
-                            // holds the ingredients of the last recipe calculated.
-                            processedIngredients = processedRecipe.Calculate(processedGroup, processedRecipe);
-                            foreach (ProcessedIngredient _pi in processedIngredients)
+                            // The returned list gathers the ingredients of every recipe calculated.
+                            List<ProcessedIngredient> recipeIngredients = processedRecipe.Calculate(processedGroup, processedRecipe);
+                            processedIngredients.AddRange(recipeIngredients);
+                            foreach (ProcessedIngredient _pi in recipeIngredients)
                             {
                                 // Each calculated ingredient is written to the database straight
                                 // away, before the next recipe is handled.

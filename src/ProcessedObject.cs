@@ -72,6 +72,7 @@ namespace DynamoBIMCookbook
                         .Set<string>(PropertyNames.PushUser, User)
                         .Set<string>(PropertyNames.ObjectId, ObjectId)                       
                         .Set<string>(PropertyNames.DesignPhase, DesignPhase)
+                        .Set<bool>(PropertyNames.Processed, false)
                         .Run();                
                         _owner.Database.Create.Edge(EdgeClassNames.HasPObject)
                         .From(Parent.ORID)

@@ -260,7 +260,7 @@ namespace DynamoBIMCookbook
             string query = CRUD.Traverse(Book.RID,
                 new List<string> { EdgeClassNames.HasRecipeGroup,
                 EdgeClassNames.HasSubGroup,
-                EdgeClassNames.HasRecipe}, true);
+                EdgeClassNames.HasRecipe}, true, false);
             // Recipes whose ParamMatchingValue is "None" are left out. The literal field name here
             // must match PropertyNames.RecipeMatchingValue.
             query = CRUD.Select(query, "@class=\""
@@ -296,11 +296,13 @@ namespace DynamoBIMCookbook
             {
                 var outputRecipes = new List<Recipe>();
                 string query = CRUD.Traverse(RecipeGroup.RID,
-                    new List<string> { EdgeClassNames.HasRecipe }, true);
+                    new List<string> { EdgeClassNames.HasRecipe }, true, false);
                 var recipes = RecipeGroup.Owner.Database.Query(query);
                 foreach (var recipe in recipes)
                 {
-                    outputRecipes.Add(new Recipe(RecipeGroup.Owner, recipe));
+                    // The traverse yields the group itself first.
+                    if (recipe.OClassName == VertexClassNames.Recipe)
+                        outputRecipes.Add(new Recipe(RecipeGroup.Owner, recipe));
                 }
                 return outputRecipes;
             }
@@ -352,8 +354,10 @@ namespace DynamoBIMCookbook
                 {
                     if (updatedEdges.ContainsKey(keyValPair.Key))
                     {
-                        // Sequence and Discipline are written to the record with the matched RID.
-                        Owner.Database.Update(keyValPair.Value.ORID)
+                        // Sequence and Discipline are written to the Needs edge from this recipe to
+                        // the matched ingredient.
+                        Owner.Database.Update(Owner.Database.Select().From(EdgeClassNames.Needs)
+                            .Where("out").Equals(ORID).And("in").Equals(keyValPair.Value.ORID).ToList()[0].ORID)
                             .Set(PropertyNames.Sequence,
                         updatedEdges[keyValPair.Key].Sequence)
                             .Set(PropertyNames.Discipline,

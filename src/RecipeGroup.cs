@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.DesignScript.Runtime;
 using Orient.Client;
-using Orient.Client.API;
-using Orient.Client.API.Exceptions;
 
 namespace DynamoBIMCookbook
 {
@@ -218,7 +216,7 @@ namespace DynamoBIMCookbook
                 {
                     query = "traverse out (" + EdgeClassNames.CollatedOn + ") from " + _rgrp.ORID.RID;
                     List<ODocument> CollateRCodes = Recipe.Database.Query(query);
-                    if (CollateRCodes.Count == 0)
+                    if (CollateRCodes.Count > 0)
                     {
                         if (CollateRCodes[0].OClassName == VertexClassNames.RecipeGroup) CollateRCodes.RemoveAt(0);
                         RecipeGroup recipeGroup = new RecipeGroup(Recipe.Owner, _rgrp);

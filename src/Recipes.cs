@@ -15,21 +15,21 @@ namespace DynamoBIMCookbook
         {
             // Escapes backslashes before quotes so the added quote escapes are not doubled; a null
             // name becomes an empty match.
-            string bookName = (book._name ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"");
-            string traverse = "select from (traverse out(" + VertexEdgeClassNames.HasRecipeGroupEdge;
-            traverse += "," + VertexEdgeClassNames.HasSubGroupEdge;
-            traverse += "," + VertexEdgeClassNames.HasRecipeEdge + ")  from (select from ";
+            string bookName = (book.Name ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"");
+            string traverse = "select from (traverse out(" + EdgeClassNames.HasRecipeGroup;
+            traverse += "," + EdgeClassNames.HasSubGroup;
+            traverse += "," + EdgeClassNames.HasRecipe + ")  from (select from ";
             // The outer filter keeps only recipe vertices, dropping the book and group vertices
             // the traverse also returns.
-            traverse += DatabaseConsts.dBName + " where Name=\"" + bookName + "\")) where @class=\"" + VertexEdgeClassNames.RecipeClass + "\"";
+            traverse += VertexClassNames.Book + " where Name=\"" + bookName + "\")) where @class=\"" + VertexClassNames.Recipe + "\"";
 
-            List<ODocument> results = book._database.Query(traverse);   // Get the Recipes here
+            List<ODocument> results = book.Database.Query(traverse);   // Get the Recipes here
             Dictionary<string, Recipe> recipes = new Dictionary<string, Recipe>();
             foreach(var obj in results)
             {
                 var newRecipe = new Recipe(book, obj);
                 // Keyed by record ID, so recipes with the same name stay distinct.
-                recipes.Add(newRecipe.ORID, newRecipe);
+                recipes.Add(newRecipe.RID, newRecipe);
             }
             return recipes;
         }

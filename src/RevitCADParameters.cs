@@ -8,14 +8,14 @@ namespace DynamoBIMCookbook
 
         public static Dictionary<string, RevitCADParameter> ByRecipe(Recipe recipe)
         {
-            string traverse = "traverse out(" + VertexEdgeClassNames.NeedsEdge;
-            traverse += "," + VertexEdgeClassNames.CalcByEdge;   // Get the CAD Parameters for the Calculation Methods
-            traverse += "," + VertexEdgeClassNames.HasParamEdge;    // and the Revit parameters for Equations
-            traverse += "," + VertexEdgeClassNames.CADParamForEdge + ") from " + recipe.ORID;
+            string traverse = "traverse out(" + EdgeClassNames.Needs;
+            traverse += "," + EdgeClassNames.CalculatedBy;   // Get the CAD Parameters for the Calculation Methods
+            traverse += "," + EdgeClassNames.HasParam;    // and the Revit parameters for Equations
+            traverse += "," + EdgeClassNames.UsesCADParameter + ") from " + recipe.ORID;
 
             // The traverse also returns the recipe and every intermediate vertex, not just
             // parameters.
-            List<Orient.Client.ODocument> results = recipe._parent._database.Query(traverse);
+            List<Orient.Client.ODocument> results = recipe.Database.Query(traverse);
 
             // No reachable records gives null, while records with no parameter class give an empty
             // dictionary; callers must handle both.
@@ -26,7 +26,7 @@ namespace DynamoBIMCookbook
             {
                 // Filters out the recipe, calculation and equation vertices the traverse passes
                 // through.
-                if (obj[PropertyNames.Class].ToString() == VertexEdgeClassNames.RevitParamsClass)
+                if (obj[PropertyNames.Class].ToString() == VertexClassNames.RevitParams)
                     {
                         var newParam = new RevitCADParameter(obj);
                         // Add throws if two records share a Guid, for example one parameter

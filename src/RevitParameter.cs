@@ -97,6 +97,7 @@ namespace DynamoBIMCookbook
         /// <param name="JSON">The json format similar to this
         /// <code>
         /// {
+        ///     "ORID":"NEW",
         ///     "Param Name dB":"RevitParamFamily",
         ///     "Param Description":"Family Type of an object",
         ///     "Param Units":"",
@@ -104,7 +105,8 @@ namespace DynamoBIMCookbook
         ///     "Param Name in Revit":"Family and Type"
         /// }
         /// </code>
-        /// where the "Param Name dB" is the parameter's name
+        /// where "ORID" is the RevitSharedParameters record to update, or "NEW" to create one,
+        /// the "Param Name dB" is the parameter's name
         /// inside the database, "Param Description" is the description
         /// of the parameter in the database, "Param Units" is the unit of
         /// the parameter that can be empty for text parameter, 
@@ -123,6 +125,50 @@ namespace DynamoBIMCookbook
             else if (JSON == null)
             {
                 err = "JSON is null";
+            }
+            else
+            {
+                try
+                {
+                    RevitParameterDefinition definition = JsonConvert.DeserializeObject<RevitParameterDefinition>(JSON);
+                    // A known ORID names the RevitSharedParameters record; "NEW" or an unknown one
+                    // creates the pair.
+                    List<ODocument> revitParams = Book.Database.Select().From(VertexClassNames.RevitParams)
+                        .Where("@rid").Equals(definition.ORID).ToList();
+                    ORID parameterORID, revitParamORID;
+                    if (revitParams.Count == 0)
+                    {
+                        parameterORID = Book.Database.Create.Vertex(VertexClassNames.Parameters)
+                            .Set(PropertyNames.Name, definition.ParamName)
+                            .Set(PropertyNames.Desc, definition.ParamDescription)
+                            .Set(PropertyNames.Units, definition.Units).Run().ORID;
+                        revitParamORID = Book.Database.Create.Vertex(VertexClassNames.RevitParams)
+                            .Set(PropertyNames.Name, definition.Name)
+                            .Set(PropertyNames.SharedGuid, definition.Shared_Guid).Run().ORID;
+                        Book.Database.Create.Edge(EdgeClassNames.UsesCADParameter).From(parameterORID).To(revitParamORID).Run();
+                    }
+                    else
+                    {
+                        revitParamORID = revitParams[0].ORID;
+                        parameterORID = Book.Database.Select("EXPAND(out)").From(EdgeClassNames.UsesCADParameter)
+                            .Where("in").Equals(revitParamORID).ToList()[0].ORID;
+                        Book.Database.Update(parameterORID)
+                            .Set(PropertyNames.Name, definition.ParamName)
+                            .Set(PropertyNames.Desc, definition.ParamDescription)
+                            .Set(PropertyNames.Units, definition.Units).Run();
+                        Book.Database.Update(revitParamORID)
+                            .Set(PropertyNames.Name, definition.Name)
+                            .Set(PropertyNames.SharedGuid, definition.Shared_Guid).Run();
+                    }
+                    var parameter = new RevitParameter(Book,
+                        Book.Database.Select().From(VertexClassNames.Parameters).Where("@rid").Equals(parameterORID).ToList()[0],
+                        Book.Database.Select().From(VertexClassNames.RevitParams).Where("@rid").Equals(revitParamORID).ToList()[0]);
+                    return new Dictionary<string, object> { { "Parameter", parameter }, { "Error", null } };
+                }
+                catch (Exception e)
+                {
+                    err = e.Message;
+                }
             }
             return new Dictionary<string, object> { { "Parameter", null }, { "Error", err } };
         }
@@ -186,16 +232,16 @@ namespace DynamoBIMCookbook
                     }
                     i++;
                 }
-                // Second pass: start from recipes, walk HasRecipe and HasSubGroup edges, keep
-                // recipe groups, then follow collation and recipe-parameter edges. This picks up
-                // parameters defined at group level.
-                query = CRUD.Traverse(VertexClassNames.Recipe,
+                // Second pass: start from the recipe, walk HasRecipe and HasSubGroup edges, keep
+                // recipe groups, then follow collation and recipe-parameter edges on to the
+                // Revit parameters. This picks up parameters defined at group level.
+                query = CRUD.Traverse(Recipe.RID,
                     new List<string> { EdgeClassNames.HasRecipe,
                     EdgeClassNames.HasSubGroup }, false, false);
-                query = CRUD.Select(query, "@class = " + VertexClassNames.RecipeGroup, true);
+                query = CRUD.Select(query, "@class = \"" + VertexClassNames.RecipeGroup + "\"", true);
                 query = CRUD.Traverse(query,
                     new List<string> { EdgeClassNames.CollatedDefined,
-                        EdgeClassNames.CollatedOn, EdgeClassNames.RecipeParameter}, true, true);
+                        EdgeClassNames.CollatedOn, EdgeClassNames.RecipeParameter, EdgeClassNames.UsesCADParameter}, true, true);
                 revitParams = Recipe.Database.Query(query);
                 // If there are no group-level results, the first-pass output is returned
                 // unchanged.
@@ -272,13 +318,13 @@ namespace DynamoBIMCookbook
                     }
                     i++;
                 }
-                query = CRUD.Traverse(VertexClassNames.Recipe,
+                query = CRUD.Traverse(Recipe.RID,
                     new List<string> { EdgeClassNames.HasRecipe,
                     EdgeClassNames.HasSubGroup }, false, false);
-                query = CRUD.Select(query, "@class = " + VertexClassNames.RecipeGroup, true);
+                query = CRUD.Select(query, "@class = \"" + VertexClassNames.RecipeGroup + "\"", true);
                 query = CRUD.Traverse(query,
                     new List<string> { EdgeClassNames.CollatedDefined,
-                        EdgeClassNames.CollatedOn, EdgeClassNames.RecipeParameter}, true, true);
+                        EdgeClassNames.CollatedOn, EdgeClassNames.RecipeParameter, EdgeClassNames.UsesCADParameter}, true, true);
                 revitParams = Recipe.Database.Query(query);
                 if (revitParams.Count == 0)
                     return output;

@@ -117,8 +117,9 @@ namespace DynamoBIMCookbook
             if (Model != null)
             {
                 List<Calculation> calculations = Calculation.ByModel(Model);
-                // ToDictionary throws if two calculations share a name.
-                Dictionary<string, Calculation> calculationsDictionary = calculations.ToDictionary(x => x.Name, x => x);
+                // ToDictionary throws if two calculations share a name; a model without
+                // calculations has none to map.
+                Dictionary<string, Calculation> calculationsDictionary = calculations?.ToDictionary(x => x.Name, x => x);
 
                 //Get all unprocessed objects in model through group -> recipe -> PObject 
                 string query = CRUD.Traverse(Model.RID, EdgeClassNames.HasPObject, true, false);
@@ -1118,6 +1119,11 @@ namespace DynamoBIMCookbook
                 {
                     rowIndex++;
                     worksheet.Cells[rowIndex, 1].Value = recipe.ORID;
+                    worksheet.Cells[rowIndex, 2].Value = recipe[PropertyNames.RecipeCode]?.ToString();
+                    worksheet.Cells[rowIndex, 3].Value = recipe[PropertyNames.RecipeMatchingValue]?.ToString();
+                    worksheet.Cells[rowIndex, 4].Value = recipe[PropertyNames.Name]?.ToString();
+                    worksheet.Cells[rowIndex, 5].Value = recipe[PropertyNames.Desc]?.ToString();
+                    if (recipe.HasField(PropertyNames.Remark)) worksheet.Cells[rowIndex, 6].Value = recipe[PropertyNames.Remark]?.ToString();
 
                     ingredients = Book.Database.Query(@"SELECT FROM (TRAVERSE out(""" + EdgeClassNames.Needs + @""") FROM " + recipe.ORID.ToString() + @") WHERE @class = """ + VertexClassNames.Ingredient + @"""").ToList();
                     List<ODocument> edges = Book.Database.Query(@"SELECT FROM (TRAVERSE outE(""" + EdgeClassNames.Needs + @""") FROM " + recipe.ORID.ToString() + @") WHERE @class = """ + EdgeClassNames.Needs + @"""").ToList();

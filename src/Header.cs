@@ -249,7 +249,7 @@ namespace DynamoBIMCookbook
                         else
                         {
                             // A non-root header loses all template links and keeps only a header
-                            // parent link matching HeaderLinkORID.
+                            // parent link matching HeaderLink.
                             result = Book.Database.Select().From(EdgeClassNames.TemplateLink).Where("in").Equals(hHeader.ORID).ToList();
                             if (result.Count > 0)
                             {
@@ -264,7 +264,7 @@ namespace DynamoBIMCookbook
                                 rewire = true;
                                 foreach (ODocument link in result)
                                 {
-                                    if (!link["out"].ToString().Equals(definition.HeaderLinkORID))
+                                    if (!link["out"].ToString().Equals(definition.HeaderLink))
                                         Book.Database.Delete.Edge().From((ORID)link["out"]).To((ORID)link["in"]).Run();
                                     else
                                         rewire = false;
@@ -307,8 +307,8 @@ namespace DynamoBIMCookbook
                         }
                         else
                         {
-                            // Otherwise the parent header is named by its ORID in HeaderLinkORID.
-                            ORID oParent = new ORID(definition.HeaderLinkORID);
+                            // Otherwise the parent header is named by its ORID in HeaderLink.
+                            ORID oParent = new ORID(definition.HeaderLink);
                             Book.Database.Create.Edge(EdgeClassNames.HeaderLink).From(oParent).To(hHeader.ORID).Run();
                         }
                     }

@@ -1197,8 +1197,8 @@ namespace DynamoBIMCookbook
                     // links to it, so it is a root, and index 1 is that template.
                     if (docs_.Count > 1) //If more that means its root.
                     {
-                        worksheet.Cells[rowIndex, 2].Value = "-";
-                        worksheet.Cells[rowIndex, 3].Value = "-";
+                        worksheet.Cells[rowIndex, 2].Value = "_";
+                        worksheet.Cells[rowIndex, 3].Value = "_";
                         worksheet.Cells[rowIndex, 4].Value = (docs_[1].ORID).ToString();
 
                     }

@@ -158,7 +158,7 @@ namespace DynamoBIMCookbook.Tests
             var root = (Header)Header.InDbByJSON(book, HeaderJSON("NEW", "_", "_", "4"))["Headers"];
             Assert.Equal("#19:0", ParentOf(book, root, "HeaderOf"));
 
-            var child = (Header)Header.InDbByJSON(book, HeaderJSON("NEW", "", root.RID, "41"))["Headers"];
+            var child = (Header)Header.InDbByJSON(book, HeaderJSON("NEW", root.RID, root.Description, "41"))["Headers"];
             Assert.Equal(root.RID, ParentOf(book, child, "RecipesHeaderChild"));
 
             // An existing child made a root loses its parent link and gets the template's.
@@ -167,7 +167,7 @@ namespace DynamoBIMCookbook.Tests
             Assert.Single(book.Database.Select().From("HeaderOf").Where("in").Equals(new ORID("#20:1")).ToList());
 
             // An existing root moved under a parent loses its template link.
-            Header.InDbByJSON(book, HeaderJSON("#20:3", "", "#20:0", "3"));
+            Header.InDbByJSON(book, HeaderJSON("#20:3", "#20:0", "Walls and partitions", "3"));
             Assert.Empty(book.Database.Select().From("HeaderOf").Where("in").Equals(new ORID("#20:3")).ToList());
             Assert.Equal("#20:0", ParentOf(book, new Header(book, null, Sample.Records(book, "RecipesHeaders")[3], false), "RecipesHeaderChild"));
         }

@@ -99,8 +99,19 @@ namespace DynamoBIMCookbook.Tests
             Assert.Equal(@"#16:0|Area|Length x height|L*H|Length;Height|[]|m2|[{""ParamInFormula"":""L"",""AssociatedParam"":""Length""},{""ParamInFormula"":""H"",""AssociatedParam"":""Height""}]", Rows(sheets["Calculations"])[1]);
             Assert.Equal("#15:0|%|21.11|1|Wall area|Formwork area of the wall||Area", Rows(sheets["Ingredients"])[1]);
             Assert.Equal(@"#14:1|22|SP100|Stud partition|Metal stud partition, 100 mm||[{""CO"":""%"",""Ingredient"":""22.11"",""RI"":""1"",""Sequence"":1.0,""Discipline"":""ARC""},{""CO"":""%"",""Ingredient"":""22.12"",""RI"":""1"",""Sequence"":2.0,""Discipline"":""ARC""}]", Rows(sheets["Recipes"])[2]);
-            Assert.Equal("#20:0|-|-|#19:0|Walls and partitions|2|2x", Rows(sheets["Headers"])[1]);
+            Assert.Equal("#20:0|_|_|#19:0|Walls and partitions|2|2x", Rows(sheets["Headers"])[1]);
             Assert.Equal("#20:1|#20:0|Walls and partitions|-|Concrete walls|21|21x", Rows(sheets["Headers"])[2]);
+
+            // The header rows go back into the book unchanged.
+            var headers = sheets["Headers"];
+            var columns = DictionaryHelper.DictionaryFromHeaders(Rows(headers)[0].Split('|').ToList());
+            foreach (int row in new[] { 2, 3 })
+            {
+                var json = new JObject(columns.Select(c => new JProperty(c.Key, headers.Cells[row, c.Value + 1].Value?.ToString())));
+                Assert.Empty((List<string>)Header.InDbByJSON(book, json.ToString())["Errors"]);
+            }
+            Assert.Equal("#19:0", Sample.Records(book, "HeaderOf").Single(e => e["in"].ToString() == "#20:0")["out"].ToString());
+            Assert.Equal("#20:0", Sample.Records(book, "RecipesHeaderChild").Single(e => e["in"].ToString() == "#20:1")["out"].ToString());
         }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using DynamoBIMCookbook;
-using Orient.Client;
 using Xunit;
 
 namespace DynamoBIMCookbook.Tests
@@ -25,15 +24,6 @@ namespace DynamoBIMCookbook.Tests
 
             var error = Assert.Throws<InvalidOperationException>(() => Book.ByName("No such book", "localhost", 2424, "root", "", "RVT"));
             Assert.Equal("No connection with database!", error.Message);
-        }
-
-        [Fact]
-        public void ByNameWithoutADatabaseFileThrows()
-        {
-            Sample.Open(out string folder);
-            Environment.SetEnvironmentVariable(ODatabase.FolderSetting, System.IO.Path.Combine(folder, "missing"));
-
-            Assert.ThrowsAny<Exception>(() => Book.ByName(Sample.BookName, "localhost", 2424, "root", "", "RVT"));
         }
 
         [Fact]

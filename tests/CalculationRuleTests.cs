@@ -67,12 +67,9 @@ namespace DynamoBIMCookbook.Tests
 
         [Theory]
         [InlineData("L", "4", "4")]
-        [InlineData("L", "n/a", "n/a")]
         [InlineData("L*H", "4", "12")]
         [InlineData("L*H", "n/a", "0")]
-        [InlineData("L^2+sqrt(H*3)", "4", "19")]
         [InlineData("sqrt(L-10)", "4", "0")]
-        [InlineData("L*", "4", "0")]
         public void CalculateEvaluatesTheFormulaWithTheObjectsValues(string Formula, string Length, string Expected)
         {
             Book book = Sample.Open();

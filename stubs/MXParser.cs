@@ -34,13 +34,11 @@ namespace org.mariuszgromada.math.mxparser
     /// </summary>
     public class Function
     {
-        readonly string _name;
         readonly string _expression;
         readonly List<Argument> _arguments = new List<Argument>();
 
         public Function(string functionName, string functionExpressionString, params Argument[] arguments)
         {
-            _name = functionName;
             _expression = functionExpressionString;
             _arguments.AddRange(arguments);
         }

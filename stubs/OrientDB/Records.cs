@@ -45,13 +45,6 @@ namespace Orient.Client
         public static bool operator ==(ORID a, ORID b) => a is null ? b is null : a.Equals(b);
 
         public static bool operator !=(ORID a, ORID b) => !(a == b);
-
-        internal static bool TryParse(string Text, out ORID Rid)
-        {
-            Rid = null;
-            if (Text == null || !Text.StartsWith("#")) return false;
-            try { Rid = new ORID(Text); return true; } catch (FormatException) { return false; }
-        }
     }
 
     /// <summary>

@@ -189,7 +189,7 @@ namespace Orient.Client
             {
                 var records = Query();
                 Expect(")");
-                return records.Select(r => r.ORID == null ? r : _store.Get(r.ORID) ?? r).ToList();
+                return records;
             }
             var token = Next();
             if (token.Kind == Kind.Rid)

@@ -75,23 +75,25 @@ foreach (var (id, length, height) in new[] { ("1001", "4", "3"), ("1002", "2.5",
 }
 Show("ProcessedModel.UnfinishedByBook", string.Join(", ", ProcessedModel.UnfinishedByBook(book).Select(m => m.CadFile)));
 
-// Calculate the model.
-var processed = ProcessedModel.PostProcess(model);
-Show("ProcessedModel.PostProcess groups", string.Join(", ", ((List<ProcessedGroup>)processed["ProcessedGroups"]).Select(g => g.Name)));
-Show("ProcessedModel.PostProcess recipes", string.Join(", ", ((List<ProcessedRecipe>)processed["ProcessedRecipes"]).Select(r => r.Name)));
-Show("ProcessedModel.PostProcess ingredients", string.Join(", ", ((List<ProcessedIngredient>)processed["ProcessedIngredients"]).Select(i => i.Name)));
-Errors("ProcessedModel.PostProcess", processed["Errors"]);
+// Load the objects still to calculate, then calculate the model.
 var loaded = PostProcessingObject.ByModel(model);
 foreach (ProcessedObject loadedObject in (List<ProcessedObject>)loaded["ProcessedObjects"])
     Show("PostProcessingObject.ByModel", $"object {loadedObject.ObjectId}: " + string.Join(", ",
         ((List<ProcessedParameter>)ProcessedParameter.ByProcessedObject(loadedObject)["ProcessedParameters"]).Select(p => $"{p.Name}={p.Value}")));
 Errors("PostProcessingObject.ByModel", loaded["Errors"]);
+var processed = ProcessedModel.PostProcess(model);
+Show("ProcessedModel.PostProcess groups", string.Join(", ", ((List<ProcessedGroup>)processed["ProcessedGroups"]).Select(g => g.Name)));
+Show("ProcessedModel.PostProcess recipes", string.Join(", ", ((List<ProcessedRecipe>)processed["ProcessedRecipes"]).Select(r => r.Name)));
+Show("ProcessedModel.PostProcess ingredients", string.Join(", ", ((List<ProcessedIngredient>)processed["ProcessedIngredients"]).Select(i => i.Name)));
+Errors("ProcessedModel.PostProcess", processed["Errors"]);
+Show("ProcessedModel.UnfinishedByBook", string.Join(", ", ProcessedModel.UnfinishedByBook(book).Select(m => m.CadFile)));
+Errors("ProcessedModel.PostProcess (again)", ProcessedModel.PostProcess(model)["Errors"]);
 
 // Export.
 string json = Path.Combine(output, "Office.json");
 ProcessedModel.ExportToJSONFile(model, json);
 Show("ProcessedModel.ExportToJSONFile", json);
-Console.WriteLine(Newtonsoft.Json.JsonConvert.DeserializeObject<string>(File.ReadAllText(json)));
+Console.WriteLine(File.ReadAllText(json));
 ProcessedModel.ExportToExcel(model, output);
 Show("ProcessedModel.ExportToExcel", Path.Combine(output, "Office.xlsx"));
 ProcessedModel.ExportMeetstaat(book, template, output);

@@ -237,7 +237,7 @@ namespace DynamoBIMCookbook
                                 {
                                     // The existing link to the wanted template is kept and rewire
                                     // cleared, so the same edge is not created twice.
-                                    if (!link["out"].Equals(definition.TemplateORID))
+                                    if (!link["out"].ToString().Equals(definition.TemplateORID))
                                         Book.Database.Delete.Edge().From((ORID)link["out"]).To((ORID)link["in"]).Run();
                                     else
                                         rewire = false;

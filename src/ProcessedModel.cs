@@ -83,8 +83,8 @@ namespace DynamoBIMCookbook
 
         public static List<ProcessedModel> UnfinishedByBook(Book Book)
         {
-             //Get all non processed objects
-            string query = CRUD.Select(VertexClassNames.PObject, PropertyNames.Processed + " = false", false);
+            //Get the non processed objects of the models hanging off this book over HasPModel
+            string query = CRUD.Select(CRUD.Traverse(Book.RID, new List<string>() { EdgeClassNames.HasPModel, EdgeClassNames.HasPObject }, true, false), PropertyNames.Processed + " = false", true);
             //From those objects again traverse till recipe and get all pmodels
             query = CRUD.Traverse(query, new List<string>() { EdgeClassNames.HasPObject }, false, true);
             //only select the models
@@ -184,6 +184,7 @@ namespace DynamoBIMCookbook
                     recipes = null;
                     edges = null;
 
+                    List<ORID> calculatedObjects = new List<ORID>();
                     foreach (ProcessedGroup processedGroup in processedGroups)
                     {
                         foreach (Recipe recipe in processedGroup.ConnectedRecipes)
@@ -211,6 +212,7 @@ namespace DynamoBIMCookbook
                                 {
                                     ProcessedObject processedObject = new ProcessedObject(Model, objectDocument);
                                     processedRecipe.AddObject(processedObject);
+                                    calculatedObjects.Add(processedObject.ORID);
                                     query = CRUD.Traverse(processedObject.ORID.RID, EdgeClassNames.HasPParam, true, false);
                                     query = "SELECT FROM (" + query + ") WHERE @class = \"" + VertexClassNames.PParameter + "\"";
                                     List<ODocument> pParamDocuments = Model.Owner.Database.Query(query);
@@ -284,6 +286,10 @@ namespace DynamoBIMCookbook
                             
                         }
                     }
+                    // Once all of the model's recipes are done, the calculated objects are marked,
+                    // so an object logged against two recipes is calculated for both.
+                    foreach (ORID calculatedObject in calculatedObjects.Distinct())
+                        Model.Owner.Database.Update(calculatedObject).Set(PropertyNames.Processed, true).Run();
                 }
                 
             }
@@ -332,9 +338,10 @@ namespace DynamoBIMCookbook
                         foreach (ODocument processedIngredient in processedIngrediens)
                         {
                             data += "{\"Name\":\"" + (processedIngredient[PropertyNames.Name])?.ToString() + "\", \"Description\": \"" + (processedIngredient[PropertyNames.Desc])?.ToString() + "\"";
-                            // Value is written unquoted, so it must already be valid JSON number
-                            // text. A null Value leaves nothing after the colon.
-                            data += ", \"EstimateCode\":\"" + (processedIngredient[PropertyNames.EstimateCode])?.ToString() + "\", \"Value\":" + (processedIngredient[PropertyNames.Value])?.ToString();
+                            // A numeric Value is written as a JSON number, other text (e.g. "2 x 10")
+                            // as a JSON string, and a null Value as null.
+                            string value = (processedIngredient[PropertyNames.Value])?.ToString();
+                            data += ", \"EstimateCode\":\"" + (processedIngredient[PropertyNames.EstimateCode])?.ToString() + "\", \"Value\":" + (double.TryParse(value, out double number) && double.IsFinite(number) ? JsonConvert.ToString(number) : JsonConvert.ToString(value));
                             data += ", \"Units\":\"" + (processedIngredient[PropertyNames.Units])?.ToString() + "\"}";
                             // Last() is compared by reference to place commas only between items.
                             // It rescans the list on every iteration.
@@ -371,9 +378,7 @@ namespace DynamoBIMCookbook
                 //End ProcessedGroupLoop
                 //End ProcessedGroupList
 
-                JsonSerializer serializer = new JsonSerializer();
-                // The serializer writes the built text as one JSON string value.
-                serializer.Serialize(sw, data);
+                sw.Write(data);
             }
 
             return;

@@ -13,11 +13,10 @@ namespace DynamoBIMCookbook
     public class ProcessedRecipe: baseItem
     {
         /// <summary>
-        /// Null until the first AddIngredient call; Calculate enumerates it directly, so a recipe
-        /// with no ingredients added cannot be calculated.
+        /// Empty until AddIngredient is called; a recipe without ingredients calculates nothing.
         /// </summary>
         private ProcessedGroup _group;
-        private List<Ingredient> _ingredients;
+        private List<Ingredient> _ingredients = new List<Ingredient>();
         /// <summary>
         /// Null until the first AddObject call; AutoCollate and Calculate both enumerate it, so at
         /// least one object must be added before either runs.
@@ -153,9 +152,9 @@ namespace DynamoBIMCookbook
                     {
                         ProcessedIngredient _PrIngredient = new ProcessedIngredient(Recipe, _ingredient);
                         PrIngredients.Add(_PrIngredient);
-                        // The flag is true only for the first connected object, marking the start
-                        // of this ingredient's calculation series.
-                        _PrIngredient.Calculation(_ingredient.Calculation, RHObj, RHObj == _connectedObjects[0]);
+                        // Each object's own processed ingredient starts its own series, so the
+                        // flag is true for every object.
+                        _PrIngredient.Calculation(_ingredient.Calculation, RHObj, true);
                     }       
                 }
                 else if (_collate.AutoCollate)

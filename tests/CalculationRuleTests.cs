@@ -58,9 +58,12 @@ namespace DynamoBIMCookbook.Tests
         public void WithoutCollationEachObjectHasItsOwnQuantity()
         {
             Book book = Sample.Open();
+            book.Database.Delete.Edge("GroupCalculatedBy").From(new ORID("#15:4")).To(new ORID("#17:2")).Run();
+            book.Database.Create.Edge("GroupCalculatedBy").From(new ORID("#15:4")).To(new ORID("#17:4")).Run();
 
             ProcessedModel.PostProcess(Sample.LogModel(book, "SP100", ("4", "3", "Level 1"), ("2", "3", "Level 1")));
 
+            // firstOf() keeps each object's own value.
             Assert.Equal(new[] { "12", "6" }, Sample.StoredValues(book)["22.11"]);
             Assert.Equal(new[] { "4", "2" }, Sample.StoredValues(book)["22.12"]);
         }

@@ -2,9 +2,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using DynamoBIMCookbook;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using OfficeOpenXml;
+using Orient.Client;
 using Xunit;
 
 namespace DynamoBIMCookbook.Tests
@@ -32,16 +32,19 @@ namespace DynamoBIMCookbook.Tests
         public void ExportToJSONFileWritesTheModelsResults()
         {
             Book book = Sample.Open(out string folder);
+            // The wall count is folded by countunityvalue(): the count times the last wall's length.
+            book.Database.Delete.Edge("GroupCalculatedBy").From(new ORID("#15:1")).To(new ORID("#17:1")).Run();
+            book.Database.Create.Edge("GroupCalculatedBy").From(new ORID("#15:1")).To(new ORID("#17:3")).Run();
             var model = Calculated(book);
             string path = Path.Combine(folder, "Office.json");
 
             ProcessedModel.ExportToJSONFile(model, path);
 
-            var json = JObject.Parse(JsonConvert.DeserializeObject<string>(File.ReadAllText(path)));
+            var json = (JObject)JToken.Parse(File.ReadAllText(path));
             Assert.Equal("Office.rvt", json["File"]);
             var recipe = json["ProcessedGroups"].Single()["ProcessedRecipes"].Single();
             Assert.Equal(("Walls", "CW200"), ((string)json["ProcessedGroups"][0]["Name"], (string)recipe["ParamMatchingValue"]));
-            Assert.Equal(new[] { 19.5, 2, 4.875 }, recipe["ProcessedIngredients"].Select(i => (double)i["Value"]));
+            Assert.Equal(new object[] { 19.5, "2 x 2.5", 4.875 }, recipe["ProcessedIngredients"].Select(i => ((JValue)i["Value"]).Value));
         }
 
         [Fact]
@@ -65,6 +68,7 @@ namespace DynamoBIMCookbook.Tests
         public void ExportMeetstaatWritesEachIngredientUnderTheHeaderOfItsEstimateCode()
         {
             Book book = Sample.Open(out string folder);
+            Calculated(book);
             var model = Calculated(book);
             var partition = Recipe.ByCode(book, "SP100");
             var parameters = RevitParameter.SharedIdByRecipe(partition);
@@ -77,7 +81,7 @@ namespace DynamoBIMCookbook.Tests
             using var package = new ExcelPackage(new FileInfo(Path.Combine(folder, "Meetstaat.xlsx")));
             var rows = Rows(package.Workbook.Worksheets["Meetstaat"]).Select(r => string.Join("|", r.Split('|').Skip(1).Take(9))).ToList();
             int Row(string Text) => rows.IndexOf(Text);
-            // The walls were calculated twice, so their quantities add up as their group formula says.
+            // Two models hold the same walls, so their quantities add up as their group formula says.
             Assert.True(Row("1||||2|Walls and partitions|||") < Row("1||||21|Concrete walls|||"));
             Assert.Equal(Row("1||||21|Concrete walls|||") + 2, Row("|+|||21.11|Formwork area of the wall|VH|m2|39"));
             Assert.Equal(Row("|+|||21.11|Formwork area of the wall|VH|m2|39") + 1, Row("|+|||21.12|Number of walls|VH|m|4"));

@@ -107,13 +107,37 @@ namespace DynamoBIMCookbook.Tests
         }
 
         [Fact]
-        public void UnfinishedByBookListsModelsWithObjectsToCalculate()
+        public void UnfinishedByBookListsTheBooksModelsWithObjectsToCalculate()
         {
             Book book = Sample.Open();
             var logged = Sample.LogModel(book, "CW200", ("4", "3", "Level 1"));
             ProcessedModel.ByRevitModel(book, Guid.NewGuid().ToString(), "Empty.rvt");
 
             Assert.Equal(new[] { logged.RID }, ProcessedModel.UnfinishedByBook(book).Select(m => m.RID));
+            Assert.Empty(ProcessedModel.UnfinishedByBook(Book.ByName("Selmelio CookBook", "localhost", 2424, "root", "", "RVT")));
+        }
+
+        [Fact]
+        public void PostProcessMarksTheObjectsItCalculated()
+        {
+            Book book = Sample.Open();
+            var model = Sample.LogModel(book, "CW200", ("4", "3", "Level 1"));
+            ProcessedModel.PostProcess(model);
+
+            Assert.Empty(ProcessedModel.UnfinishedByBook(book));
+            Assert.Equal(new[] { "ProcessedModel contains no unprocessed groups." }, (List<string>)ProcessedModel.PostProcess(model)["Errors"]);
+            Assert.Single(Sample.Records(book, "ProcessedGroups"));
+
+            // An object logged afterwards against two recipes is calculated once for each.
+            var wall = Recipe.ByCode(book, "CW200");
+            var parameters = RevitParameter.SharedIdByRecipe(wall);
+            var pObject = ProcessedObject.ByRevitModel(model, new List<Recipe> { wall, Recipe.ByCode(book, "SP100") }, "Design", "v1", DateTime.Now, "tester", "2001");
+            ProcessedParameter.ByRevitParametersAndValues(pObject, parameters, parameters.Keys.ToDictionary(k => k, k => "2"));
+            ProcessedModel.PostProcess(model);
+
+            Assert.Equal(new[] { "12", "4" }, Sample.StoredValues(book)["21.11"]);
+            Assert.Equal(new[] { "4" }, Sample.StoredValues(book)["22.11"]);
+            Assert.All(Sample.Records(book, "ProcessedObjects"), o => Assert.Equal(true, o["ProcessedByCalculation"]));
         }
 
         [Fact]
@@ -167,6 +191,16 @@ namespace DynamoBIMCookbook.Tests
             book.Database.Delete.Edge("CalculatedBy").From(new ORID("#15:1")).To(new ORID("#16:1")).Run();
             var result = ProcessedModel.PostProcess(Sample.LogModel(book, "CW200", ("4", "3", "Level 1")));
             Assert.Equal(new[] { "No calculations found on ingredient #15:1" }, (List<string>)result["Errors"]);
+            Assert.Equal(new[] { "Wall area", "Wall volume" }, ((List<ProcessedIngredient>)result["ProcessedIngredients"]).Select(i => i.Name));
+
+            // A recipe without ingredients is reported, and the other recipes are still calculated.
+            var model = Sample.LogModel(book, "CW200", ("4", "3", "Level 1"));
+            var placeholder = Recipe.ByCode(book, "None");
+            var pObject = ProcessedObject.ByRevitModel(model, new List<Recipe> { placeholder }, "Design", "v1", DateTime.Now, "tester", "3001");
+            var parameters = RevitParameter.SharedIdByRecipe(placeholder);
+            ProcessedParameter.ByRevitParametersAndValues(pObject, parameters, parameters.Keys.ToDictionary(k => k, k => "2"));
+            result = ProcessedModel.PostProcess(model);
+            Assert.Contains("No ingredients found on recipe #14:2", (List<string>)result["Errors"]);
             Assert.Equal(new[] { "Wall area", "Wall volume" }, ((List<ProcessedIngredient>)result["ProcessedIngredients"]).Select(i => i.Name));
         }
 

@@ -36,9 +36,9 @@ namespace Orient.Client
         public override string ToString() => RID;
 
         /// <summary>
-        /// Equal to another ORID, or to its own "#c:p" text.
+        /// Equal to another ORID with the same cluster and position.
         /// </summary>
-        public override bool Equals(object obj) => obj is ORID o ? o.RID == RID : obj is string s && s == RID;
+        public override bool Equals(object obj) => obj is ORID o && o.RID == RID;
 
         public override int GetHashCode() => RID.GetHashCode();
 

@@ -50,7 +50,7 @@ namespace Orient.Client
         internal static bool ValuesEqual(object A, object B)
         {
             if (A == null || B == null) return false;
-            if (A is ORID || B is ORID) return A is ORID ? A.Equals(B) : B.Equals(A);
+            if (A is ORID || B is ORID) return A.ToString() == B.ToString();
             if (IsNumber(A) && IsNumber(B)) return Convert.ToDouble(A) == Convert.ToDouble(B);
             if (A is string || B is string) return Convert.ToString(A, CultureInfo.InvariantCulture) == Convert.ToString(B, CultureInfo.InvariantCulture);
             return A.Equals(B);

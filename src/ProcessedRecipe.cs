@@ -74,7 +74,6 @@ namespace DynamoBIMCookbook
         /// <param name="Ingredient"></param>
         internal void AddIngredient(Ingredient Ingredient)
         {
-            if (_ingredients == null) _ingredients = new List<Ingredient>();
             _ingredients.Add(Ingredient);
         }
 

@@ -70,10 +70,7 @@ namespace DynamoBIMCookbook.Tests
             Book book = Sample.Open(out string folder);
             Calculated(book);
             var model = Calculated(book);
-            var partition = Recipe.ByCode(book, "SP100");
-            var parameters = RevitParameter.SharedIdByRecipe(partition);
-            var pObject = ProcessedObject.ByRevitModel(model, new List<Recipe> { partition }, "Design", "v1", System.DateTime.Now, "tester", "2001");
-            ProcessedParameter.ByRevitParametersAndValues(pObject, parameters, parameters.Keys.ToDictionary(k => k, k => "2"));
+            Sample.LogObject(model, "2001", Recipe.ByCode(book, "SP100"));
             ProcessedModel.PostProcess(model);
 
             ProcessedModel.ExportMeetstaat(book, Template.ByName(book, "Standard"), folder);

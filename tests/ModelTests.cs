@@ -129,10 +129,7 @@ namespace DynamoBIMCookbook.Tests
             Assert.Single(Sample.Records(book, "ProcessedGroups"));
 
             // An object logged afterwards against two recipes is calculated once for each.
-            var wall = Recipe.ByCode(book, "CW200");
-            var parameters = RevitParameter.SharedIdByRecipe(wall);
-            var pObject = ProcessedObject.ByRevitModel(model, new List<Recipe> { wall, Recipe.ByCode(book, "SP100") }, "Design", "v1", DateTime.Now, "tester", "2001");
-            ProcessedParameter.ByRevitParametersAndValues(pObject, parameters, parameters.Keys.ToDictionary(k => k, k => "2"));
+            Sample.LogObject(model, "2001", Recipe.ByCode(book, "CW200"), Recipe.ByCode(book, "SP100"));
             ProcessedModel.PostProcess(model);
 
             Assert.Equal(new[] { "12", "4" }, Sample.StoredValues(book)["21.11"]);
@@ -164,10 +161,7 @@ namespace DynamoBIMCookbook.Tests
         {
             Book book = Sample.Open();
             var model = Sample.LogModel(book, "CW200", ("4", "3", "Level 1"));
-            var partition = Recipe.ByCode(book, "SP100");
-            var parameters = RevitParameter.SharedIdByRecipe(partition);
-            var pObject = ProcessedObject.ByRevitModel(model, new List<Recipe> { partition }, "Design", "v1", DateTime.Now, "tester", "2001");
-            ProcessedParameter.ByRevitParametersAndValues(pObject, parameters, parameters.Keys.ToDictionary(k => k, k => "2"));
+            Sample.LogObject(model, "2001", Recipe.ByCode(book, "SP100"));
 
             var result = ProcessedModel.PostProcess(model);
 
@@ -195,10 +189,7 @@ namespace DynamoBIMCookbook.Tests
 
             // A recipe without ingredients is reported, and the other recipes are still calculated.
             var model = Sample.LogModel(book, "CW200", ("4", "3", "Level 1"));
-            var placeholder = Recipe.ByCode(book, "None");
-            var pObject = ProcessedObject.ByRevitModel(model, new List<Recipe> { placeholder }, "Design", "v1", DateTime.Now, "tester", "3001");
-            var parameters = RevitParameter.SharedIdByRecipe(placeholder);
-            ProcessedParameter.ByRevitParametersAndValues(pObject, parameters, parameters.Keys.ToDictionary(k => k, k => "2"));
+            Sample.LogObject(model, "3001", Recipe.ByCode(book, "None"));
             result = ProcessedModel.PostProcess(model);
             Assert.Contains("No ingredients found on recipe #14:2", (List<string>)result["Errors"]);
             Assert.Equal(new[] { "Wall area", "Wall volume" }, ((List<ProcessedIngredient>)result["ProcessedIngredients"]).Select(i => i.Name));

@@ -61,6 +61,16 @@ namespace DynamoBIMCookbook.Tests
         }
 
         /// <summary>
+        /// Logs one object against the recipes, with every parameter of the first recipe set to "2".
+        /// </summary>
+        internal static void LogObject(ProcessedModel Model, string ObjectId, params Recipe[] Recipes)
+        {
+            var parameters = RevitParameter.SharedIdByRecipe(Recipes[0]);
+            var pObject = ProcessedObject.ByRevitModel(Model, Recipes.ToList(), "Design", "v1", DateTime.Now, "tester", ObjectId);
+            ProcessedParameter.ByRevitParametersAndValues(pObject, parameters, parameters.Keys.ToDictionary(k => k, k => "2"));
+        }
+
+        /// <summary>
         /// The stored processed ingredients' values by estimate code, in the order stored.
         /// </summary>
         internal static Dictionary<string, List<string>> StoredValues(Book Book) =>

@@ -202,8 +202,10 @@ namespace DynamoBIMCookbook
                 //Situatie: Rekenstap bestaat al.
                 Calculation = new Calculation(Book, result[0]);
 
-                // Stap 1: Object updaten
-                Calculation.UpdateInDb(Definition);
+                // Stap 1: Object updaten; a failed update is reported in Error.
+                string updateError = Calculation.UpdateInDb(Definition);
+                if (updateError != null)
+                    Error.Add(updateError);
 
                 // Stap 2: Edges (parameters) updaten.
                 List<ODocument> resultParameters = Book.Database.Select("EXPAND(in)").
@@ -277,7 +279,7 @@ namespace DynamoBIMCookbook
                 return new Dictionary<string, object>
                     {
                         { "Calculation", Calculation },
-                        { "Error", null }
+                        { "Error", Error }
                     };
             }
         }
@@ -366,9 +368,8 @@ namespace DynamoBIMCookbook
             if(_parameterArgumentDictionary == null)
                 _parameterArgumentDictionary = new Dictionary<string, string>();
 
-            // The check is on Identifier but the key added is ParameterInFormula, so a repeated
-            // alias still throws on Add.
-            if (!_parameterArgumentDictionary.ContainsKey(Identifier))
+            // An alias already added keeps its first parameter.
+            if (!_parameterArgumentDictionary.ContainsKey(ParameterInFormula))
             {
                 _parameterArgumentDictionary.Add(ParameterInFormula, Identifier);
 
@@ -439,7 +440,7 @@ namespace DynamoBIMCookbook
         }
 
         /// <summary>
-        /// Returns null on success or the exception message on failure. Units are not updated here.
+        /// Returns null on success or the exception message on failure.
         /// </summary>
         internal string UpdateInDb(CalculationDefinition Definition)
         {
@@ -451,6 +452,7 @@ namespace DynamoBIMCookbook
                     Set(PropertyNames.Form, Definition.Formula).
                     Set(PropertyNames.Const, Definition.ConstantsAsJSON).
                     Set(PropertyNames.Parameters, Definition.Parameters).
+                    Set(PropertyNames.Units, Definition.Units).
                     Run();
 
             }
@@ -476,7 +478,8 @@ namespace DynamoBIMCookbook
                 // Takes the first key in dictionary order.
                 String argu = _parameterArgumentDictionary.Keys.ToList()[0];
 
-                var resultString = Object.ParameterValue(_parameterArgumentDictionary[argu]).Value;
+                var resultString = (Object.ParameterValue(_parameterArgumentDictionary[argu]) ??
+                    throw new FormatException($"Object {Object.ObjectId} has no value of parameter {_parameterArgumentDictionary[argu]}")).Value;
                 return resultString;
             }
 
@@ -491,18 +494,18 @@ namespace DynamoBIMCookbook
                     string XMLGuid = Param.Value;
 
                     // Stap 3. Lees waarde.
-                    string valueData = Object.ParameterValue(XMLGuid).Value;
+                    string valueData = Object.ParameterValue(XMLGuid)?.Value;
 
                     // Stap 4. Zet waarde in formule.
                     try
                     {
-                      // A value that fails to parse leaves the argument at its previous value, 0
-                      // on the first run.
                       ar.setArgumentValue(double.Parse(valueData));
                     }
                     catch
                     {
-
+                      // A value that is missing or not a number stops the calculation, rather than
+                      // leaving the argument at the previous object's value.
+                      throw new FormatException($"Value \"{valueData}\" of parameter {XMLGuid} on object {Object.ObjectId} is not a number");
                     }
 
                     // Stap 4. Loop weer..

@@ -166,7 +166,7 @@ namespace DynamoBIMCookbook
 
             if (Book == null) errors.Add("Book is null");
             else
-            if (JSON == null) errors.Add("JSON empty");
+            if (string.IsNullOrWhiteSpace(JSON)) errors.Add("JSON empty");
             else
             {
                 HeaderDefinition definition = JsonConvert.DeserializeObject<HeaderDefinition>(JSON);
@@ -174,7 +174,7 @@ namespace DynamoBIMCookbook
                 bool rewire = false;
                 //Do we need to recreate the header
 
-                if (definition.ORID.ToUpper().Equals("NEW"))
+                if ("NEW".Equals(definition.ORID?.ToUpper()))
                 {
                     recreate = true;
                 }

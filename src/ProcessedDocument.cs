@@ -55,8 +55,7 @@ namespace DynamoBIMCookbook
             if (Owner != null)
             {
                 var newPdoc = Owner.Database.Create.Vertex(VertexClassNames.PDoc);
-                // Each vertex gets a fresh Id, so logging the same file twice yields two distinct
-                // records.
+                // Each vertex gets a fresh Id.
                 newPdoc.Set(PropertyNames.Id, Guid.NewGuid().ToString());
                 newPdoc.Set(PropertyNames.Version, DateTime.Now);
                 newPdoc.Set(PropertyNames.CADFile, ModelFile);
@@ -93,10 +92,10 @@ namespace DynamoBIMCookbook
 
             else
             {
-                // When a match exists but the first result is not a PDoc vertex, nothing is
-                // created and null is returned.
+                // When a match exists but the first result is not a PDoc vertex, null is returned;
+                // otherwise the existing document is.
                 if (searchResults[0].OClassName != VertexClassNames.PDoc) return null;
-                return new ProcessedDocument(Book, ModelFileName, DesignPhase, FileGuid);
+                return new ProcessedDocument(Book, searchResults[0]);
             }
         }
     }

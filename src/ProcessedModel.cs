@@ -275,7 +275,18 @@ namespace DynamoBIMCookbook
 
 
                             // The returned list gathers the ingredients of every recipe calculated.
-                            List<ProcessedIngredient> recipeIngredients = processedRecipe.Calculate(processedGroup, processedRecipe);
+                            List<ProcessedIngredient> recipeIngredients;
+                            try
+                            {
+                                recipeIngredients = processedRecipe.Calculate(processedGroup, processedRecipe);
+                            }
+                            catch (FormatException ex)
+                            {
+                                // A value that is missing or not a number is reported, and none of
+                                // this recipe's ingredients is stored.
+                                errors.Add(ex.Message);
+                                continue;
+                            }
                             processedIngredients.AddRange(recipeIngredients);
                             foreach (ProcessedIngredient _pi in recipeIngredients)
                             {
@@ -455,7 +466,7 @@ namespace DynamoBIMCookbook
                     //Write the rule the calculation is based upon
                     //"algemene regel"
 
-                    worksheet.Cells[rowHeader, 16].Value = "Extra opmeting";
+                    worksheet.Cells[rowHeader, 15].Value = "Extra opmeting";
                     worksheet.Cells[rowHeader, 16].Value = "Berekening";
 
                     int headerEndColumn = 16;
@@ -651,7 +662,7 @@ namespace DynamoBIMCookbook
                     //Write the rule the calculation is based upon
                     //"algemene regel"
 
-                    worksheet.Cells[rowHeader, 16].Value = "Extra opmeting";
+                    worksheet.Cells[rowHeader, 15].Value = "Extra opmeting";
                     worksheet.Cells[rowHeader, 16].Value = "Berekening";
 
                     int headerEndColumn = 16;
@@ -778,6 +789,7 @@ namespace DynamoBIMCookbook
                                         double totalValue = 0.0;
                                         double double_;
                                         bool first = true;
+                                        int averaged = 0;
                                         // Only this branch reads _ingCalcDef. It is non-null here
                                         // because aggregateMethodNull is false only when a
                                         // GroupFormulas vertex was found.
@@ -787,10 +799,11 @@ namespace DynamoBIMCookbook
                                             if (Double.TryParse(doc[PropertyNames.Value].ToString(), out double_))
                                             {
                                                 string aggregateMethod = ((dynamic)_ingCalcDef)["Formula"].ToString();
-                                                // sum(), count(), avg() and countunityvalue() all
-                                                // add the value. firstOf() keeps only the first
-                                                // value that parsed. Any other formula text leaves
-                                                // the total at 0.
+                                                // sum(), count() and countunityvalue() add the
+                                                // value (a stored count adds to the total count),
+                                                // avg() averages the values. firstOf() keeps only
+                                                // the first value that parsed. Any other formula
+                                                // text leaves the total at 0.
                                                 switch (aggregateMethod)
                                                 {
                                                     case "sum()":
@@ -800,7 +813,8 @@ namespace DynamoBIMCookbook
                                                         totalValue += double_;
                                                         break;
                                                     case "avg()":
-                                                        totalValue += double_;
+                                                        averaged++;
+                                                        totalValue += (double_ - totalValue) / averaged;
                                                         break;
                                                     case "countunityvalue()":
                                                         totalValue += double_;

@@ -129,8 +129,9 @@ namespace DynamoBIMCookbook
         [IsVisibleInDynamoLibrary(false)]
         internal ProcessedParameter ParameterValue(string parameterName)
         {
-            // Returns null for an unknown GUID, so callers must check before reading Value.
-            if(_processedParameters.ContainsKey(parameterName)) return _processedParameters[parameterName];
+            // Returns null for an unknown GUID, or before any parameter is added, so callers must
+            // check before reading Value.
+            if(_processedParameters != null && _processedParameters.ContainsKey(parameterName)) return _processedParameters[parameterName];
             return null;
         }
 

@@ -122,9 +122,9 @@ namespace DynamoBIMCookbook
                 throw new InvalidOperationException("ProcessedObject is null");
             }
 
-            // A count mismatch returns null rather than throwing, so callers collecting these
-            // results can receive null entries.
-            if (Parameters.Count != Values.Count) return null;
+            // More values than parameters returns null rather than throwing, so callers collecting
+            // these results can receive null entries; a parameter without a value is stored below.
+            if (Values.Count > Parameters.Count) return null;
          
             Boolean _error = false;
             Dictionary<string, ProcessedParameter> ProcessedParameters = new Dictionary<string, ProcessedParameter>();

@@ -89,9 +89,10 @@ namespace DynamoBIMCookbook
             foreach (ProcessedObject RHObj in _connectedObjects)
             {
                 string ParameterSharedGuid = Definition.Parameter.SharedGuid;
-                // ParameterValue returns null when the object lacks this shared GUID, and reading
-                // Value then throws; every connected object must carry the collate parameter.
-                string ParameterValue = RHObj.ParameterValue(ParameterSharedGuid).Value;
+                // ParameterValue returns null when the object lacks this shared GUID; every
+                // connected object must carry the collate parameter, as a calculated one must.
+                string ParameterValue = (RHObj.ParameterValue(ParameterSharedGuid) ??
+                    throw new System.FormatException($"Object {RHObj.ObjectId} has no value of parameter {ParameterSharedGuid}")).Value;
                 // Objects with equal parameter values share one group, e.g. three walls with
                 // values A, B, A give two groups holding two and one objects.
                 if (!_ObjectGroups.ContainsKey(ParameterValue))

@@ -132,12 +132,12 @@ namespace DynamoBIMCookbook
                 try
                 {
                     var newRecipe = new Recipe(Book, definition);
-                    // Edge errors come back in the returned dictionary rather than as exceptions.
-                    // Only exceptions reach the Error output here.
-                    newRecipe.AddRecipeEdgesInDb(definition.Ingredients);
+                    // Edge errors come back in the returned dictionary rather than as exceptions;
+                    // they reach the Error output as exceptions do.
+                    var edges = newRecipe.AddRecipeEdgesInDb(definition.Ingredients);
                     definition = null;
                     return new Dictionary<string, object>
-                    { { "Recipe", newRecipe }, { "Error", null } };
+                    { { "Recipe", newRecipe }, { "Error", EdgeErrors(edges) } };
                 }
                 catch (Exception e)
                 {
@@ -160,10 +160,10 @@ namespace DynamoBIMCookbook
                     try
                     {
                         var newRecipe = new Recipe(Book, definition);
-                        newRecipe.AddRecipeEdgesInDb(definition.Ingredients);
+                        var edges = newRecipe.AddRecipeEdgesInDb(definition.Ingredients);
                         definition = null;
                         return new Dictionary<string, object>
-                    { { "Recipe", newRecipe }, { "Error", null } };
+                    { { "Recipe", newRecipe }, { "Error", EdgeErrors(edges) } };
                     }
                     catch (Exception e)
                     {
@@ -178,9 +178,12 @@ namespace DynamoBIMCookbook
                 try
                 {
                     recipe.UpdateInDb(definition);
-                    recipe.AddRecipeEdgesInDb(definition.Ingredients);
+                    var edges = recipe.AddRecipeEdgesInDb(definition.Ingredients);
+                    // The returned recipe wraps the updated record.
+                    recipe = new Recipe(Book, Book.Database.Select().From(VertexClassNames.Recipe)
+                        .Where("@rid").Equals(recipe.ORID).ToList()[0]);
                     return new Dictionary<string, object>
-                    { { "Recipe", recipe }, { "Error", null } };
+                    { { "Recipe", recipe }, { "Error", EdgeErrors(edges) } };
                 }
                 catch (Exception e)
                 {
@@ -189,6 +192,15 @@ namespace DynamoBIMCookbook
                     { { "Recipe", null }, { "Error", e.Message } };
                 }
             }
+        }
+
+        /// <summary>
+        /// The errors of AddRecipeEdgesInDb as one text, or null when there are none.
+        /// </summary>
+        static string EdgeErrors(Dictionary<string, object> Edges)
+        {
+            var errors = (List<string>)Edges["Errors"];
+            return errors.Count == 0 ? null : string.Join("; ", errors);
         }
 
         internal Recipe(Book Book, RecipeDefinition Definition):

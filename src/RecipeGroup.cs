@@ -45,9 +45,9 @@ namespace DynamoBIMCookbook
                     if (CollateRCodes.Count > 0)
                     {
                         // Traverse returns the start vertex first, so index 1 is the first reached
-                        // parameter; a recipe code with no parameter throws there.
+                        // parameter; a recipe code with no parameter defines nothing.
                         List<ODocument> CollateRCodeParameter = owner.Database.Query("TRAVERSE out(\"UsesModelParameter\") FROM " + CollateRCodes[0].ORID);
-                        if (CollateRCodes.Count > 0)
+                        if (CollateRCodeParameter.Count > 1)
                         {
                             CollateDefinition _definition = new CollateDefinition(this, Collator, new RevitParameter(owner, CollateRCodes[0], CollateRCodeParameter[1]), CollateIndex);
                             _collate.Add(_definition.Index, _definition);

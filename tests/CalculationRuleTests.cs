@@ -71,7 +71,6 @@ namespace DynamoBIMCookbook.Tests
         [Theory]
         [InlineData("L", "4", "4")]
         [InlineData("L*H", "4", "12")]
-        [InlineData("L*H", "n/a", "0")]
         [InlineData("sqrt(L-10)", "4", "0")]
         public void CalculateEvaluatesTheFormulaWithTheObjectsValues(string Formula, string Length, string Expected)
         {

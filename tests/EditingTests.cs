@@ -42,10 +42,12 @@ namespace DynamoBIMCookbook.Tests
             Assert.Equal("Nowhere is missing in database", Assert.Single((List<string>)missing["Error"]));
 
             var updated = Calculation.InDbByJSON(book, CalculationJSON("#16:0", "L*W", ("L", "Length"), ("W", "Level")));
-            Assert.Null(updated["Error"]);
+            Assert.Empty((List<string>)updated["Error"]);
             Assert.Equal("#16:0", ((Calculation)updated["Calculation"]).RID);
             Assert.Equal("L*W", Sample.Records(book, "Calculations")[0]["Formula"]);
             Assert.Equal(new Dictionary<string, string> { ["Length"] = "L", ["Level"] = "W" }, VariablesOf(book, new ORID("#16:0")));
+            var updatedMissing = Calculation.InDbByJSON(book, CalculationJSON("#16:0", "L*W", ("L", "Length"), ("W", "Nowhere")));
+            Assert.Equal("Nowhere is missing in database", Assert.Single((List<string>)updatedMissing["Error"]));
 
             Assert.Equal("JSON is null", Calculation.InDbByJSON(book, null)["Error"]);
         }
@@ -96,10 +98,10 @@ namespace DynamoBIMCookbook.Tests
         {
             Book book = Sample.Open();
 
-            var result = Recipe.InDbByJSON(book, RecipeJSON("NEW", ("21.11", 1, "ARC"), ("22.12", 2, "STR")));
+            var result = Recipe.InDbByJSON(book, RecipeJSON("NEW", ("21.11", 1, "ARC"), ("22.12", 2, "STR"), ("99.99", 3, "ARC")));
 
             var recipe = (Recipe)result["Recipe"];
-            Assert.Null(result["Error"]);
+            Assert.Equal("Cannot find Ingredient %.99.99.1", result["Error"]);
             Assert.NotEqual("#14:0", recipe.RID);
             Assert.Equal(("CW200", "r"), (recipe.MatchingValue, recipe.Remark));
             Assert.Equal(new Dictionary<string, string> { ["21.11"] = "1 ARC", ["22.12"] = "2 STR" }, NeedsOf(book, recipe.ORID));
@@ -114,7 +116,8 @@ namespace DynamoBIMCookbook.Tests
             // added, 99.99 missing in the book.
             var result = Recipe.InDbByJSON(book, RecipeJSON("#14:0", ("21.11", 5, "STR"), ("21.13", 3, "ARC"), ("22.11", 4, "ARC"), ("99.99", 6, "ARC")));
 
-            Assert.Null(result["Error"]);
+            Assert.Equal("Cannot find Ingredient %.99.99.1", result["Error"]);
+            Assert.Equal("Wall", ((Recipe)result["Recipe"]).Description);
             Assert.Equal(new Dictionary<string, string> { ["21.11"] = "5 STR", ["21.13"] = "3 ARC", ["22.11"] = "4 ARC" }, NeedsOf(book, new ORID("#14:0")));
             Assert.False(Sample.Records(book, "Ingredients")[0].ContainsKey("Sequence"));
             Assert.Equal("Wall", Recipe.ByCode(book, "CW200").Description);
@@ -125,7 +128,9 @@ namespace DynamoBIMCookbook.Tests
         {
             Book book = Sample.Open();
 
-            Assert.NotEqual("#14:99", ((Recipe)Recipe.InDbByJSON(book, RecipeJSON("#14:99"))["Recipe"]).RID);
+            var unknown = Recipe.InDbByJSON(book, RecipeJSON("#14:99", ("99.99", 1, "ARC")));
+            Assert.NotEqual("#14:99", ((Recipe)unknown["Recipe"]).RID);
+            Assert.Equal("Cannot find Ingredient %.99.99.1", unknown["Error"]);
             Assert.Equal(5, Sample.Records(book, "Recipes").Count);
             Assert.Equal("JSON is null", Recipe.InDbByJSON(book, null)["Error"]);
             Assert.Equal("Book is null", Recipe.InDbByJSON(null, RecipeJSON("NEW"))["Error"]);

@@ -72,18 +72,21 @@ namespace DynamoBIMCookbook.Tests
             var model = Calculated(book);
             Sample.LogObject(model, "2001", Recipe.ByCode(book, "SP100"));
             ProcessedModel.PostProcess(model);
+            ProcessedModel.PostProcess(Sample.LogModel(book, "SP100", ("4", "3", "Level 1")));
 
             ProcessedModel.ExportMeetstaat(book, Template.ByName(book, "Standard"), folder);
 
             using var package = new ExcelPackage(new FileInfo(Path.Combine(folder, "Meetstaat.xlsx")));
             var rows = Rows(package.Workbook.Worksheets["Meetstaat"]).Select(r => string.Join("|", r.Split('|').Skip(1).Take(9))).ToList();
             int Row(string Text) => rows.IndexOf(Text);
-            // Two models hold the same walls, so their quantities add up as their group formula says.
+            // Two models hold the same walls, and two models partitions, so their quantities add up as
+            // their group formula says: the partitions' lengths 2 and 4 average to 3.
             Assert.True(Row("1||||2|Walls and partitions|||") < Row("1||||21|Concrete walls|||"));
             Assert.Equal(Row("1||||21|Concrete walls|||") + 2, Row("|+|||21.11|Formwork area of the wall|VH|m2|39"));
             Assert.Equal(Row("|+|||21.11|Formwork area of the wall|VH|m2|39") + 1, Row("|+|||21.12|Number of walls|VH|m|4"));
-            Assert.Equal(Row("1||||22|Partitions|||") + 2, Row("|+|||22.11|Board area of the partition|VH|m2|4"));
-            Assert.Equal(Row("|+|||22.11|Board area of the partition|VH|m2|4") + 3, Row("1||||3|Floors|||"));
+            Assert.Equal(Row("1||||22|Partitions|||") + 2, Row("|+|||22.11|Board area of the partition|VH|m2|16"));
+            Assert.Equal(Row("|+|||22.11|Board area of the partition|VH|m2|16") + 1, Row("|+|||22.12|Length of the partition|VH|m|3"));
+            Assert.Equal(Row("|+|||22.11|Board area of the partition|VH|m2|16") + 3, Row("1||||3|Floors|||"));
         }
 
         [Fact]
@@ -111,7 +114,8 @@ namespace DynamoBIMCookbook.Tests
                 var json = new JObject(columns.Select(c => new JProperty(c.Key, headers.Cells[row, c.Value + 1].Value?.ToString())));
                 Assert.Empty((List<string>)Header.InDbByJSON(book, json.ToString())["Errors"]);
             }
-            Assert.Equal("#19:0", Sample.Records(book, "HeaderOf").Single(e => e["in"].ToString() == "#20:0")["out"].ToString());
+            var rootLink = Sample.Records(book, "HeaderOf").Single(e => e["in"].ToString() == "#20:0");
+            Assert.Equal(("#41:0", "#19:0"), (rootLink.ORID.RID, rootLink["out"].ToString()));
             Assert.Equal("#20:0", Sample.Records(book, "RecipesHeaderChild").Single(e => e["in"].ToString() == "#20:1")["out"].ToString());
         }
     }

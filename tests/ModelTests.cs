@@ -30,11 +30,12 @@ namespace DynamoBIMCookbook.Tests
             Book book = Sample.Open();
 
             var first = ProcessedDocument.ByRevitModel(book, "5d6e7f80-1a2b-4c3d-8e9f-a0b1c2d3e4f5", "Office.rvt", "Design");
-            var second = ProcessedDocument.ByRevitModel(book, "5d6e7f80-1a2b-4c3d-8e9f-a0b1c2d3e4f5", "Office.rvt", "Tender");
+            var again = ProcessedDocument.ByRevitModel(book, "5d6e7f80-1a2b-4c3d-8e9f-a0b1c2d3e4f5", "Office.rvt", "Tender");
+            var second = ProcessedDocument.ByRevitModel(book, "6e7f8091-2b3c-4d5e-9fa0-b1c2d3e4f5a6", "Annex.rvt", "Tender");
 
             Assert.Equal(("Office.rvt", "Design", "RVT", "ProcessedDocuments"), (first.CadFile, first.DesignPhase, first.ModelType, first.NodeClass));
             Assert.True((DateTime.Now - first.Version).TotalMinutes < 1);
-            Assert.NotEqual(first.RID, second.RID);
+            Assert.Equal((first.RID, "Design"), (again.RID, again.DesignPhase));
             Assert.Equal(new[] { first.RID, second.RID }, Sample.EdgesFrom(book, "HasDocument", book.ORID).Select(e => e["in"].ToString()));
         }
 
@@ -79,8 +80,8 @@ namespace DynamoBIMCookbook.Tests
             var a = NewObject("1");
 
             Assert.Equal("7", ProcessedParameter.ByRevitParam(a, parameters.Values.First(), "7").Value);
-            Assert.Null(ProcessedParameter.ByRevitParametersAndValues(a, parameters, new Dictionary<string, string>()));
-            var partial = ProcessedParameter.ByRevitParametersAndValues(a, parameters, parameters.Keys.ToDictionary(k => k == parameters.Keys.First() ? "other" : k, k => "2"));
+            Assert.Null(ProcessedParameter.ByRevitParametersAndValues(a, parameters, new Dictionary<string, string>(values) { ["other"] = "2" }));
+            var partial = ProcessedParameter.ByRevitParametersAndValues(a, parameters, parameters.Keys.Skip(1).ToDictionary(k => k, k => "2"));
             Assert.Equal(new[] { "null", "2", "2", "2" }, partial.Values.Select(p => p.Value));
             Assert.Equal(2, ProcessedParameter.ByListOfProcessedObjects(new List<ProcessedObject> { NewObject("2"), NewObject("3") },
                 new List<Dictionary<string, RevitParameter>> { parameters, parameters }, new List<Dictionary<string, string>> { values, values }).Count);
@@ -193,6 +194,15 @@ namespace DynamoBIMCookbook.Tests
             result = ProcessedModel.PostProcess(model);
             Assert.Contains("No ingredients found on recipe #14:2", (List<string>)result["Errors"]);
             Assert.Equal(new[] { "Wall area", "Wall volume" }, ((List<ProcessedIngredient>)result["ProcessedIngredients"]).Select(i => i.Name));
+
+            // A value that is missing or not a number is reported, and its recipe's quantities are not stored.
+            int stored = Sample.Records(book, "ProcessedIngredients").Count;
+            result = ProcessedModel.PostProcess(Sample.LogModel(book, "CW200", ("4", "3", "Level 1"), ("2.5", "", "Level 1")));
+            Assert.Contains("Value \"\" of parameter 7c9f3a5b-2d4e-4f60-9bac-1d2e3f4a5b63 on object 1002 is not a number", (List<string>)result["Errors"]);
+            Assert.Equal(stored, Sample.Records(book, "ProcessedIngredients").Count);
+            model = ProcessedModel.ByRevitModel(book, Guid.NewGuid().ToString(), "Bare.rvt");
+            ProcessedObject.ByRevitModel(model, new List<Recipe> { Recipe.ByCode(book, "CW200") }, "Design", "v1", DateTime.Now, "tester", "4001");
+            Assert.Contains("Object 4001 has no value of parameter 8da04b6c-3e5f-4071-acbd-2e3f4a5b6c74", (List<string>)ProcessedModel.PostProcess(model)["Errors"]);
         }
 
         [Fact]

@@ -46,6 +46,12 @@ namespace DynamoBIMCookbook.Tests
                 book.Database.Create.Edge("DefinedBy").From(partitions.ORID).To(definition.ORID).Set("Index", index).Run();
             }
 
+            // Nor is one collating on a parameter that uses no model parameter.
+            var bare = book.Database.Create.Vertex("Parameters").Set("Name", "Bare").Run();
+            var onBare = book.Database.Create.Vertex("CollateDefinitions").Set("AutoCollate", true).Set("CollateOnIngredientCode", false).Run();
+            book.Database.Create.Edge("DefinedBy").From(partitions.ORID).To(onBare.ORID).Set("Index", 3).Run();
+            book.Database.Create.Edge("CollatedOn").From(onBare.ORID).To(bare.ORID).Run();
+
             var collate = RecipeGroup.ByBook(book)[1].CollateGroup;
 
             Assert.Equal(new[] { 1 }, collate.Keys);
@@ -134,6 +140,10 @@ namespace DynamoBIMCookbook.Tests
             Assert.Equal("m", byId["7c9f3a5b-2d4e-4f60-9bac-1d2e3f4a5b63"].Units);
             var byName = RevitParameter.NamesByRecipe(partition);
             Assert.Equal(new[] { "Assembly Code", "Length", "Unconnected Height", "Base Constraint" }, byName.Keys);
+            // A recipe of another group gets none of these groups' parameters.
+            Recipe screed = Recipe.ByCode(book, "SC50");
+            Assert.DoesNotContain("Level", RevitParameter.SharedIdByRecipe(screed).Values.Select(p => p.NameInDb));
+            Assert.DoesNotContain("Base Constraint", RevitParameter.NamesByRecipe(screed).Keys);
             var byRecipes = RevitParameter.ByRecipes(new List<Recipe> { partition, Recipe.ByCode(book, "CW200") });
             Assert.Equal(new[] { "SP100", "CW200" }, byRecipes.Keys);
             Assert.Equal(4, byRecipes["CW200"].Count);

@@ -327,33 +327,35 @@ namespace DynamoBIMCookbook
                 
 
 
-                // JSON is built by string concatenation. Quotes inside names or descriptions are
-                // not escaped. Only the file name of CadFile is used, not its folder.
-                string data = "{\"File\":\"" + Path.GetFileName(Model.CadFile) + "\", \"FileGuid\": \"" + Model.FileGuid.ToString() + "\"";
+                // JSON is built by string concatenation, each text written as a JSON string, so
+                // quotes inside names or descriptions are escaped; a missing text is written empty.
+                // Only the file name of CadFile is used, not its folder.
+                string Text(object Value) => JsonConvert.ToString(Value?.ToString() ?? "");
+                string data = "{\"File\":" + Text(Path.GetFileName(Model.CadFile)) + ", \"FileGuid\": \"" + Model.FileGuid.ToString() + "\"";
                 data += ", \"ProcessedGroups\":[";
 
                 List<ODocument> processedGroups = Model.Owner.Database.Select(new string[] { "EXPAND(in)" }).From(EdgeClassNames.HasPGroup).Where("out").Equals(Model.ORID).ToList();
                 foreach (ODocument processedGroup in processedGroups)
                 {
-                    data += "{\"Name\":\"" + (processedGroup[PropertyNames.Name])?.ToString() + "\", \"Description\": \"" + (processedGroup[PropertyNames.Desc])?.ToString() + "\"";
+                    data += "{\"Name\":" + Text(processedGroup[PropertyNames.Name]) + ", \"Description\": " + Text(processedGroup[PropertyNames.Desc]);
                     data += ", \"ProcessedRecipes\":[";
 
                     List<ODocument> processedRecipes = Model.Owner.Database.Select(new string[] { "EXPAND(in)" }).From(EdgeClassNames.HasPRecipe).Where("out").Equals(processedGroup.ORID).ToList();
                     foreach (ODocument processedRecipe in processedRecipes)
                     {
-                        data += "{\"Name\":\"" + (processedRecipe[PropertyNames.Name])?.ToString() + "\", \"Description\": \"" + (processedRecipe[PropertyNames.Desc])?.ToString() + "\"";
-                        data += ", \"RecipeCode\":\"" + (processedRecipe[PropertyNames.RecipeCode])?.ToString() + "\", \"ParamMatchingValue\": \"" + (processedRecipe[PropertyNames.RecipeMatchingValue])?.ToString() + "\"";
+                        data += "{\"Name\":" + Text(processedRecipe[PropertyNames.Name]) + ", \"Description\": " + Text(processedRecipe[PropertyNames.Desc]);
+                        data += ", \"RecipeCode\":" + Text(processedRecipe[PropertyNames.RecipeCode]) + ", \"ParamMatchingValue\": " + Text(processedRecipe[PropertyNames.RecipeMatchingValue]);
                         data += ", \"ProcessedIngredients\":[";
 
                         List<ODocument> processedIngrediens = Model.Owner.Database.Select(new string[] { "EXPAND(in)" }).From(EdgeClassNames.HasPIngredient).Where("out").Equals(processedRecipe.ORID).ToList();
                         foreach (ODocument processedIngredient in processedIngrediens)
                         {
-                            data += "{\"Name\":\"" + (processedIngredient[PropertyNames.Name])?.ToString() + "\", \"Description\": \"" + (processedIngredient[PropertyNames.Desc])?.ToString() + "\"";
+                            data += "{\"Name\":" + Text(processedIngredient[PropertyNames.Name]) + ", \"Description\": " + Text(processedIngredient[PropertyNames.Desc]);
                             // A numeric Value is written as a JSON number, other text (e.g. "2 x 10")
                             // as a JSON string, and a null Value as null.
                             string value = (processedIngredient[PropertyNames.Value])?.ToString();
-                            data += ", \"EstimateCode\":\"" + (processedIngredient[PropertyNames.EstimateCode])?.ToString() + "\", \"Value\":" + (double.TryParse(value, out double number) && double.IsFinite(number) ? JsonConvert.ToString(number) : JsonConvert.ToString(value));
-                            data += ", \"Units\":\"" + (processedIngredient[PropertyNames.Units])?.ToString() + "\"}";
+                            data += ", \"EstimateCode\":" + Text(processedIngredient[PropertyNames.EstimateCode]) + ", \"Value\":" + (double.TryParse(value, out double number) && double.IsFinite(number) ? JsonConvert.ToString(number) : JsonConvert.ToString(value));
+                            data += ", \"Units\":" + Text(processedIngredient[PropertyNames.Units]) + "}";
                             // Last() is compared by reference to place commas only between items.
                             // It rescans the list on every iteration.
                             if (processedIngrediens.Last() != processedIngredient)

@@ -35,6 +35,7 @@ namespace DynamoBIMCookbook.Tests
             // The wall count is folded by countunityvalue(): the count times the last wall's length.
             book.Database.Delete.Edge("GroupCalculatedBy").From(new ORID("#15:1")).To(new ORID("#17:1")).Run();
             book.Database.Create.Edge("GroupCalculatedBy").From(new ORID("#15:1")).To(new ORID("#17:3")).Run();
+            book.Database.Update(new ORID("#14:0")).Set("Description", @"Concrete wall, 8"" thick").Run();
             var model = Calculated(book);
             string path = Path.Combine(folder, "Office.json");
 
@@ -43,7 +44,7 @@ namespace DynamoBIMCookbook.Tests
             var json = (JObject)JToken.Parse(File.ReadAllText(path));
             Assert.Equal("Office.rvt", json["File"]);
             var recipe = json["ProcessedGroups"].Single()["ProcessedRecipes"].Single();
-            Assert.Equal(("Walls", "CW200"), ((string)json["ProcessedGroups"][0]["Name"], (string)recipe["ParamMatchingValue"]));
+            Assert.Equal(("Walls", "CW200", @"Concrete wall, 8"" thick"), ((string)json["ProcessedGroups"][0]["Name"], (string)recipe["ParamMatchingValue"], (string)recipe["Description"]));
             Assert.Equal(new object[] { 19.5, "2 x 2.5", 4.875 }, recipe["ProcessedIngredients"].Select(i => ((JValue)i["Value"]).Value));
         }
 

@@ -80,7 +80,7 @@ namespace DynamoBIMCookbook.Tests
             using var package = new ExcelPackage(new FileInfo(Path.Combine(folder, "Meetstaat.xlsx")));
             var rows = Rows(package.Workbook.Worksheets["Meetstaat"]).Select(r => string.Join("|", r.Split('|').Skip(1).Take(9))).ToList();
             int Row(string Text) => rows.IndexOf(Text);
-            // Two models hold the same walls, and two models partitions, so their quantities add up as
+            // Two models hold the same walls and two hold partitions, so their quantities add up as
             // their group formula says: the partitions' lengths 2 and 4 average to 3.
             Assert.True(Row("1||||2|Walls and partitions|||") < Row("1||||21|Concrete walls|||"));
             Assert.Equal(Row("1||||21|Concrete walls|||") + 2, Row("|+|||21.11|Formwork area of the wall|VH|m2|39"));

@@ -20,23 +20,23 @@ namespace DynamoBIMCookbook
 
         public string Formula
         {
-            get { return ((Dictionary<string, object>)_vertex)[PropertyNames.Form].ToString(); }
+            get { return _vertex[PropertyNames.Form].ToString(); }
         }
 
         public string Constants
         {
-            get { return ((Dictionary<string, object>)_vertex)[PropertyNames.Const].ToString(); }
+            get { return _vertex[PropertyNames.Const].ToString(); }
         }
 
 
         public string Parameters
         {
-            get { return ((Dictionary<string, object>)_vertex)[PropertyNames.Parameters].ToString(); }
+            get { return _vertex[PropertyNames.Parameters].ToString(); }
         }
 
         public string Units
         {
-            get { return ((Dictionary<string, object>)_vertex)[PropertyNames.Units].ToString(); }
+            get { return _vertex[PropertyNames.Units].ToString(); }
         }
 
         #endregion
@@ -222,7 +222,7 @@ namespace DynamoBIMCookbook
                     for (int i = 0; i < Definition.CalculationParameters.Count && !Exists; ++i)
                     {
                         if (Definition.CalculationParameters[i].AssociatedParam ==
-                            ((Dictionary<string, object>)CalculationParameter)[PropertyNames.Name].ToString())
+                            CalculationParameter[PropertyNames.Name].ToString())
                             Exists = true;
                     }
                     // Deletes the edge from the calculation to a parameter that no longer appears
@@ -240,8 +240,7 @@ namespace DynamoBIMCookbook
                 // Stap 2D: -> Bestaan ze niet: aanmaken op de normale manier.
 
                 // Stap 2B: Probeer een haalbaar lijstje van pararameters te maken.
-                List<string> currentNames = resultParameters.Select(n => ((Dictionary<string, object>)n)
-                    [PropertyNames.Name].ToString()).ToList();
+                List<string> currentNames = resultParameters.Select(n => n[PropertyNames.Name].ToString()).ToList();
 
                 foreach(var CalculationParameter in Definition.CalculationParameters)
                 {
@@ -336,9 +335,9 @@ namespace DynamoBIMCookbook
                         else
                             if (e.OClassName == VertexClassNames.RevitParams) RevitParams.Add(e.ORID, e); 
                         else
-                            if (e.OClassName == EdgeClassNames.HasParam) hasParam.Add((ORID)((Dictionary<string, object>)e)[PropertyNames.In], e[PropertyNames.VarInFor].ToString()); 
+                            if (e.OClassName == EdgeClassNames.HasParam) hasParam.Add((ORID)e[PropertyNames.In], e[PropertyNames.VarInFor].ToString()); 
                         else
-                            if (e.OClassName == EdgeClassNames.UsesCADParameter) uses.Add((ORID)((Dictionary<string, object>)e)[PropertyNames.Out], (ORID)((Dictionary<string, object>)e)[PropertyNames.In]); 
+                            if (e.OClassName == EdgeClassNames.UsesCADParameter) uses.Add((ORID)e[PropertyNames.Out], (ORID)e[PropertyNames.In]); 
                     }
 
                     foreach (var vertex in Parameters)
@@ -417,7 +416,7 @@ namespace DynamoBIMCookbook
                             Run();
 
                         // Edge toevoegen.
-                        Edges.Add(((ODocument)edgeHasParam).ORID.RID);
+                        Edges.Add(edgeHasParam.ORID.RID);
                     }
                     catch (Exception ex)
                     {

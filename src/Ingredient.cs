@@ -221,7 +221,7 @@ namespace DynamoBIMCookbook
                         try
                         {
                             OEdge edge = Owner.Database.Create.Edge(EdgeClassNames.CalculatedBy).From(ORID).To(result[0].ORID).Run();
-                            return new Dictionary<string, object> { ["Edge"] = ((ODocument)edge).ORID.RID, ["Error"] = null };
+                            return new Dictionary<string, object> { ["Edge"] = edge.ORID.RID, ["Error"] = null };
                         }
                         catch (Exception exception)
                         {

@@ -20,16 +20,16 @@ namespace DynamoBIMCookbook
         /// Throws if the stored FileGuid is missing or not in GUID format; SFileGuid returns the
         /// raw text instead.
         /// </summary>
-        public Guid FileGuid { get { return Guid.Parse(((Dictionary<string, object>)_vertex)[PropertyNames.FileGuid].ToString()); } }
-        public string SFileGuid { get { return ((Dictionary<string, object>)_vertex)[PropertyNames.FileGuid].ToString(); } }
+        public Guid FileGuid { get { return Guid.Parse(_vertex[PropertyNames.FileGuid].ToString()); } }
+        public string SFileGuid { get { return _vertex[PropertyNames.FileGuid].ToString(); } }
         /// <summary>
         /// The cast assumes the Version property comes back from the database as a DateTime, as the
         /// creating constructor stores it.
         /// </summary>
-        public DateTime Version { get { return (DateTime)((Dictionary<string, object>)_vertex)[PropertyNames.Version]; } }
-        public string CadFile { get { return ((Dictionary<string, object>)_vertex)[PropertyNames.CADFile].ToString(); } }
-        public string DesignPhase { get { return ((Dictionary<string, object>)_vertex)[PropertyNames.DesignPhase].ToString(); } }
-        public string ModelType { get { return ((Dictionary<string, object>)_vertex)[PropertyNames.ModelType].ToString(); } }
+        public DateTime Version { get { return (DateTime)_vertex[PropertyNames.Version]; } }
+        public string CadFile { get { return _vertex[PropertyNames.CADFile].ToString(); } }
+        public string DesignPhase { get { return _vertex[PropertyNames.DesignPhase].ToString(); } }
+        public string ModelType { get { return _vertex[PropertyNames.ModelType].ToString(); } }
 
         /// <summary>
         /// Creates a ProcessedDocument that wraps an existing vertex from the database

@@ -18,17 +18,17 @@ namespace DynamoBIMCookbook
         public Guid FileGuid
         {
             // Guid.Parse throws if the stored value is not a valid guid.
-            get { return Guid.Parse(((dynamic)_vertex)[PropertyNames.FileGuid].ToString()); }
+            get { return Guid.Parse(_vertex[PropertyNames.FileGuid].ToString()); }
         }
 
         public string CadFile
         {
-            get { return ((dynamic)_vertex)[PropertyNames.CADFile].ToString(); }
+            get { return _vertex[PropertyNames.CADFile].ToString(); }
         }
 
         public string ModelType
         {
-            get { return ((dynamic)_vertex)[PropertyNames.ModelType].ToString(); }
+            get { return _vertex[PropertyNames.ModelType].ToString(); }
         }
 
         [IsVisibleInDynamoLibrary(false)]
@@ -800,7 +800,7 @@ namespace DynamoBIMCookbook
                                             double_ = 0.0;
                                             if (Double.TryParse(doc[PropertyNames.Value].ToString(), out double_))
                                             {
-                                                string aggregateMethod = ((dynamic)_ingCalcDef)["Formula"].ToString();
+                                                string aggregateMethod = _ingCalcDef["Formula"].ToString();
                                                 // sum(), count() and countunityvalue() add the
                                                 // value (a stored count adds to the total count),
                                                 // avg() averages the values. firstOf() keeps only
@@ -862,7 +862,7 @@ namespace DynamoBIMCookbook
                                 // one has a next sibling to visit. When the climb reaches a header
                                 // whose parent is the Template, the whole tree under this root has
                                 // been written and the walk ends.
-                                dynamic parent = null;
+                                Header parent = null;
                                 while (currentNode.Parent.GetType() != typeof(Template) && parent == null)
                                 {
                                     currentNode = (Header)currentNode.Parent;

@@ -65,12 +65,12 @@ namespace DynamoBIMCookbook
         {
             // Throws KeyNotFoundException if the vertex lacks the property, and
             // NullReferenceException if its value is null.
-            get { return ((Dictionary<string, object>)_vertex)[PropertyNames.Name].ToString(); }
+            get { return _vertex[PropertyNames.Name].ToString(); }
         }
 
         public string Description
         {
-            get { return ((Dictionary<string, object>)_vertex)[PropertyNames.Desc].ToString(); }
+            get { return _vertex[PropertyNames.Desc].ToString(); }
         }
 
         #endregion

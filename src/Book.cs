@@ -99,7 +99,6 @@ namespace DynamoBIMCookbook
             if (Book._vertex == null || Book.RID == "")
             {
                 oDatabase.Dispose();
-                Book = null;
                 throw new InvalidOperationException("No connection with database!");
             }
 

@@ -167,7 +167,7 @@ namespace DynamoBIMCookbook
                         {
                             try
                             {
-                                OEdge edgeHasParam = Book.Database.Create.Edge(EdgeClassNames.HasParam).
+                                Book.Database.Create.Edge(EdgeClassNames.HasParam).
                                     From(Calculation.ORID).
                                     To(resultParameters[0].ORID).
                                     Set(PropertyNames.VarInFor, CalculationParameter.ParamInFormula).
@@ -256,7 +256,7 @@ namespace DynamoBIMCookbook
                         {
                             try
                             {
-                                OEdge edgeHasParam = Book.Database.Create.Edge(EdgeClassNames.HasParam).
+                                Book.Database.Create.Edge(EdgeClassNames.HasParam).
                                     From(Calculation.ORID).
                                     To(PossibleNewParameters[0].ORID).
                                     Set(PropertyNames.VarInFor, CalculationParameter.ParamInFormula).

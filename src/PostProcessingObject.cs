@@ -37,7 +37,6 @@ namespace DynamoBIMCookbook{
                             errors.Add($"{rawObject.ORID.RID} has no recipe in database");
                             continue;
                         }
-                        var recipe = new Recipe(Model.Owner, rawObjectRecipe[0]);
                         var pObject = new ProcessedObject(Model, rawObject);
                         pObjects.Add(pObject);
                     }

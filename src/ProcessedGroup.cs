@@ -25,7 +25,7 @@ namespace DynamoBIMCookbook
                 newVertex.Set(PropertyNames.Name, Group.Name);
                 newVertex.Set(PropertyNames.Desc, Group.Description);
                 _vertex = newVertex.Run();
-                OEdge oedge = Owner.Database.Create.Edge(EdgeClassNames.BasedOnGroup).From(_vertex.ORID).To(Group.ORID).Run();
+                Owner.Database.Create.Edge(EdgeClassNames.BasedOnGroup).From(_vertex.ORID).To(Group.ORID).Run();
             }
         }
         /// <summary>
@@ -43,8 +43,8 @@ namespace DynamoBIMCookbook
                 newVertex.Set(PropertyNames.Name, Group.Name);
                 newVertex.Set(PropertyNames.Desc, Group.Description);
                 _vertex = newVertex.Run();
-                OEdge oedge = Owner.Database.Create.Edge(EdgeClassNames.BasedOnGroup).From(_vertex.ORID).To(Group.ORID).Run();
-                oedge = Owner.Database.Create.Edge(EdgeClassNames.HasPGroup).From(Model.ORID).To(ORID).Run();
+                Owner.Database.Create.Edge(EdgeClassNames.BasedOnGroup).From(_vertex.ORID).To(Group.ORID).Run();
+                Owner.Database.Create.Edge(EdgeClassNames.HasPGroup).From(Model.ORID).To(ORID).Run();
             }
 
         }

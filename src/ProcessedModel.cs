@@ -51,7 +51,7 @@ namespace DynamoBIMCookbook
                 _vertex = processedObject.Run();
                 // Links the book to the new model. ByRevitModel and UnfinishedByBook find models
                 // only through this edge.
-                var edge = Owner.Database.Create.Edge(EdgeClassNames.HasPModel).From(Owner.ORID).To(_vertex.ORID).Run();
+                Owner.Database.Create.Edge(EdgeClassNames.HasPModel).From(Owner.ORID).To(_vertex.ORID).Run();
             }
         }
 
@@ -180,7 +180,6 @@ namespace DynamoBIMCookbook
 
                     //Release memory
                     documents = null;
-                    recipes = null;
                     recipes = null;
                     edges = null;
 

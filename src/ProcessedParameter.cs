@@ -126,7 +126,6 @@ namespace DynamoBIMCookbook
             // these results can receive null entries; a parameter without a value is stored below.
             if (Values.Count > Parameters.Count) return null;
          
-            Boolean _error = false;
             Dictionary<string, ProcessedParameter> ProcessedParameters = new Dictionary<string, ProcessedParameter>();
             foreach (KeyValuePair<String, RevitParameter> kvp in Parameters)
             {
@@ -143,7 +142,6 @@ namespace DynamoBIMCookbook
                 }
                 // Results are keyed by the new vertex RID, which is unique per created parameter.
                 if(_RHPram != null) ProcessedParameters.Add(_RHPram.RID, _RHPram);
-                else _error = true;               
             }
             return ProcessedParameters;
         }

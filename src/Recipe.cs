@@ -135,13 +135,11 @@ namespace DynamoBIMCookbook
                     // Edge errors come back in the returned dictionary rather than as exceptions;
                     // they reach the Error output as exceptions do.
                     var edges = newRecipe.AddRecipeEdgesInDb(definition.Ingredients);
-                    definition = null;
                     return new Dictionary<string, object>
                     { { "Recipe", newRecipe }, { "Error", EdgeErrors(edges) } };
                 }
                 catch (Exception e)
                 {
-                    definition = null;
                     return new Dictionary<string, object>
                     { { "Recipe", null }, { "Error", e.Message } };
                 }
@@ -161,13 +159,11 @@ namespace DynamoBIMCookbook
                     {
                         var newRecipe = new Recipe(Book, definition);
                         var edges = newRecipe.AddRecipeEdgesInDb(definition.Ingredients);
-                        definition = null;
                         return new Dictionary<string, object>
                     { { "Recipe", newRecipe }, { "Error", EdgeErrors(edges) } };
                     }
                     catch (Exception e)
                     {
-                        definition = null;
                         return new Dictionary<string, object>
                         { { "Recipe", null }, { "Error", e.Message } };
                     }
@@ -187,7 +183,6 @@ namespace DynamoBIMCookbook
                 }
                 catch (Exception e)
                 {
-                    definition = null;
                     return new Dictionary<string, object>
                     { { "Recipe", null }, { "Error", e.Message } };
                 }
@@ -243,7 +238,6 @@ namespace DynamoBIMCookbook
                 .Equals(RecipeId).ToList();
             if (recipes.Count == 0)
             {
-                recipes = null;
                 return null;
             }
             else

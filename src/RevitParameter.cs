@@ -225,8 +225,6 @@ namespace DynamoBIMCookbook
                                 // are dropped.
                                 if (!output.ContainsKey(item.SharedGuid))
                                     output.Add(item.SharedGuid, item);
-                                else
-                                    item = null;
                             }
                         }
                     }
@@ -263,8 +261,6 @@ namespace DynamoBIMCookbook
                                         revitParams[i - 1], revitParams[i]);
                                 if (!output.ContainsKey(item.SharedGuid))
                                     output.Add(item.SharedGuid, item);
-                                else
-                                    item = null;
                             }
                         }
                     }
@@ -311,8 +307,6 @@ namespace DynamoBIMCookbook
                                         revitParams[i - 1], revitParams[i]);
                                 if (!output.ContainsKey(item.NameInRevit))
                                     output.Add(item.NameInRevit, item);
-                                else
-                                    item = null;
                             }
                         }
                     }
@@ -342,8 +336,6 @@ namespace DynamoBIMCookbook
                                         revitParams[i - 1], revitParams[i]);
                                 if (!output.ContainsKey(item.NameInRevit))
                                     output.Add(item.NameInRevit, item);
-                                else
-                                    item = null;
                             }
                         }
                     }
@@ -382,7 +374,6 @@ namespace DynamoBIMCookbook
                         if (!dic[r.MatchingValue].ContainsKey(p.Key))
                             dic[r.MatchingValue].Add(p.Key, p.Value);
                     }
-                    revitParams = null;
                 }
                 else
                 {

@@ -199,14 +199,14 @@ namespace DynamoBIMCookbook
         /// <param name="VertexClassName">Naam gewenste vertex</param>
         /// <param name="From">RID gegeven vertex</param>
         /// <returns>Query (string)</returns>
-        internal static string SelectVerticiOnOut(string EdgeClassName, string VertexClassName, ORID From)
+        internal static string SelectVerticesOnOut(string EdgeClassName, string VertexClassName, ORID From)
         {
             // The inner query selects the out side of edges whose in is From; the outer query
             // keeps only vertices of the given class.
-            string querrytxt = "Select out from " + EdgeClassName + " where in = " + From;
-            querrytxt = "select from " + VertexClassName + " where @rid in (" + querrytxt + ")";
+            string queryText = "Select out from " + EdgeClassName + " where in = " + From;
+            queryText = "select from " + VertexClassName + " where @rid in (" + queryText + ")";
 
-            return querrytxt;
+            return queryText;
         }
 
         /// <summary>
@@ -215,10 +215,10 @@ namespace DynamoBIMCookbook
         /// <param name="EdgeClassName">Naam edge</param>
         /// <param name="From">RID gegeven vertex</param>
         /// <returns></returns>
-        internal static String SelectVerticiOnIn(string EdgeClassName, ORID From)
+        internal static String SelectVerticesOnIn(string EdgeClassName, ORID From)
         {
-            string querrytxt = "SELECT EXPAND(in) FROM " + EdgeClassName + " WHERE out = " + From;
-            return querrytxt;
+            string queryText = "SELECT EXPAND(in) FROM " + EdgeClassName + " WHERE out = " + From;
+            return queryText;
         }
 
 

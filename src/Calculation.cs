@@ -49,7 +49,7 @@ namespace DynamoBIMCookbook
         Dictionary<string, string> _parameterArgumentDictionary;
 
         /// <summary>
-        /// MXparser rekenformule behorende bij rekenstap.
+        /// mXparser rekenformule behorende bij rekenstap.
         /// </summary>
         org.mariuszgromada.math.mxparser.Function _calculation;
 
@@ -345,9 +345,9 @@ namespace DynamoBIMCookbook
                         // Every Parameters vertex must have a UsesCADParameter edge and a HasParam
                         // edge, otherwise the indexer throws KeyNotFoundException.
                         var CADOrid = uses[vertex.Key];
-                        var CADVertix = RevitParams[CADOrid];
+                        var CADVertex = RevitParams[CADOrid];
                         var CADPar = hasParam[vertex.Key];
-                        Calculation.AddParameter(CADPar, CADVertix[PropertyNames.SharedGuid].ToString());
+                        Calculation.AddParameter(CADPar, CADVertex[PropertyNames.SharedGuid].ToString());
                     }
                 }
 
@@ -490,10 +490,10 @@ namespace DynamoBIMCookbook
                 if (ar != null)
                 {
                     // Stap 2. Zoek gekoppelde parameter in object.
-                    string XMLGuid = Param.Value;
+                    string sharedGuid = Param.Value;
 
                     // Stap 3. Lees waarde.
-                    string valueData = Object.ParameterValue(XMLGuid)?.Value;
+                    string valueData = Object.ParameterValue(sharedGuid)?.Value;
 
                     // Stap 4. Zet waarde in formule.
                     try
@@ -504,7 +504,7 @@ namespace DynamoBIMCookbook
                     {
                       // A value that is missing or not a number stops the calculation, rather than
                       // leaving the argument at the previous object's value.
-                      throw new FormatException($"Value \"{valueData}\" of parameter {XMLGuid} on object {Object.ObjectId} is not a number");
+                      throw new FormatException($"Value \"{valueData}\" of parameter {sharedGuid} on object {Object.ObjectId} is not a number");
                     }
 
                     // Stap 4. Loop weer..

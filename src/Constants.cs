@@ -34,7 +34,7 @@ namespace DynamoBIMCookbook
         internal static string PGroup = "ProcessedGroups";
         internal static string PRecipe = "ProcessedRecipes";
         internal static string PObject = "ProcessedObjects";
-        internal static string PINgredient = "ProcessedIngredients";
+        internal static string PIngredient = "ProcessedIngredients";
         internal static string Parameters = "Parameters";
         internal static string PParameter = "ProcessedParameters";
         internal static string CollateObject = "CollateDefinitions";

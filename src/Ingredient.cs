@@ -62,7 +62,7 @@ namespace DynamoBIMCookbook
         internal Ingredient(Book Book, ODocument Vertex):base(Book)
         {
             _vertex = Vertex;
-            string sql = CRUD.SelectVerticiOnIn(EdgeClassNames.CollationFormula, Vertex.ORID);
+            string sql = CRUD.SelectVerticesOnIn(EdgeClassNames.CollationFormula, Vertex.ORID);
             List<ODocument> Collation = Book.Database.Query(sql);
             if (Collation.Count > 0 )
             {

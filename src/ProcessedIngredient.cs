@@ -94,7 +94,7 @@ namespace DynamoBIMCookbook
         {
             if (Owner != null)
             {
-                var newVertex = Owner.Database.Create.Vertex(VertexClassNames.PINgredient);
+                var newVertex = Owner.Database.Create.Vertex(VertexClassNames.PIngredient);
                 newVertex.Set(PropertyNames.Name, _ingredient.Name);
                 newVertex.Set(PropertyNames.Desc, _ingredient.Description);
                 newVertex.Set(PropertyNames.Remark, _ingredient.Remark);

@@ -239,7 +239,7 @@ namespace DynamoBIMCookbook
                             pObjectDocuments = null;
                             
                             
-                            query = CRUD.SelectVerticiOnIn(EdgeClassNames.Needs, recipe.ORID);
+                            query = CRUD.SelectVerticesOnIn(EdgeClassNames.Needs, recipe.ORID);
                             List<ODocument> ingredientDocuments = Model.Owner.Database.Query(query);
                             if (ingredientDocuments == null || ingredientDocuments.Count == 0)
                             {
@@ -249,7 +249,7 @@ namespace DynamoBIMCookbook
                             {
                                 foreach (ODocument ingredientDocument in ingredientDocuments)
                                 {
-                                    query = CRUD.SelectVerticiOnIn(EdgeClassNames.CalculatedBy, ingredientDocument.ORID);
+                                    query = CRUD.SelectVerticesOnIn(EdgeClassNames.CalculatedBy, ingredientDocument.ORID);
                                     List<ODocument> _calcDocs = Model.Owner.Database.Query(query);
                                     // An ingredient without a calculation is reported and not
                                     // added to the recipe.
@@ -346,8 +346,8 @@ namespace DynamoBIMCookbook
                         data += ", \"RecipeCode\":" + Text(processedRecipe[PropertyNames.RecipeCode]) + ", \"ParamMatchingValue\": " + Text(processedRecipe[PropertyNames.RecipeMatchingValue]);
                         data += ", \"ProcessedIngredients\":[";
 
-                        List<ODocument> processedIngrediens = Model.Owner.Database.Select(new string[] { "EXPAND(in)" }).From(EdgeClassNames.HasPIngredient).Where("out").Equals(processedRecipe.ORID).ToList();
-                        foreach (ODocument processedIngredient in processedIngrediens)
+                        List<ODocument> processedIngredients = Model.Owner.Database.Select(new string[] { "EXPAND(in)" }).From(EdgeClassNames.HasPIngredient).Where("out").Equals(processedRecipe.ORID).ToList();
+                        foreach (ODocument processedIngredient in processedIngredients)
                         {
                             data += "{\"Name\":" + Text(processedIngredient[PropertyNames.Name]) + ", \"Description\": " + Text(processedIngredient[PropertyNames.Desc]);
                             // A numeric Value is written as a JSON number, other text (e.g. "2 x 10")
@@ -357,7 +357,7 @@ namespace DynamoBIMCookbook
                             data += ", \"Units\":" + Text(processedIngredient[PropertyNames.Units]) + "}";
                             // Last() is compared by reference to place commas only between items.
                             // It rescans the list on every iteration.
-                            if (processedIngrediens.Last() != processedIngredient)
+                            if (processedIngredients.Last() != processedIngredient)
                                 data += ", ";
                         }
 
@@ -497,8 +497,8 @@ namespace DynamoBIMCookbook
                         // added below it.
                         worksheet.Cells[rowHeader, 1, rowHeader, headerEndColumn].StyleName = "Recipes";
                         rowHeader++;
-                        List<ODocument> processedIngrediens = Model.Owner.Database.Select(new string[] { "EXPAND(in)" }).From(EdgeClassNames.HasPIngredient).Where("out").Equals(processedRecipe.ORID).ToList();
-                        foreach (ODocument processedIngredient in processedIngrediens)
+                        List<ODocument> processedIngredients = Model.Owner.Database.Select(new string[] { "EXPAND(in)" }).From(EdgeClassNames.HasPIngredient).Where("out").Equals(processedRecipe.ORID).ToList();
+                        foreach (ODocument processedIngredient in processedIngredients)
                         {
                             worksheet.Cells[rowHeader, 3].Value = "+";
                             worksheet.Cells[rowHeader, 6].Value = processedIngredient[PropertyNames.EstimateCode].ToString();
@@ -574,13 +574,13 @@ namespace DynamoBIMCookbook
 
                     //Get all processed ingredients &  distribute them over the codes & add them
 
-                    List<ODocument> pingrediens = Book.Database.Select().From("ProcessedIngredients").OrderBy(PropertyNames.EstimateCode).ToList();
-                    foreach (ODocument pingredien in pingrediens)
+                    List<ODocument> processedIngredients = Book.Database.Select().From("ProcessedIngredients").OrderBy(PropertyNames.EstimateCode).ToList();
+                    foreach (ODocument processedIngredient in processedIngredients)
                     {
                         //find the corresponding group
                         //Give group the ingredient
-                        string ec = (string)pingredien["EstimateCode"];
-                        string ic = (string)pingredien["InternalCode"];
+                        string ec = (string)processedIngredient["EstimateCode"];
+                        string ic = (string)processedIngredient["InternalCode"];
                         // InternalCode needs at least four dot-separated parts, or indexing
                         // throws. Part 0 is dropped here, e.g. "a.b.c.d" becomes "b.c.d". Part 0
                         // and part 3 are read again from the stored value when the sheet is
@@ -605,7 +605,7 @@ namespace DynamoBIMCookbook
                                 Header h = headers[i].FindChild(ec);
                                 if (h != null)
                                 {
-                                    h.AddIngredient(pingredien, ic);
+                                    h.AddIngredient(processedIngredient, ic);
                                 }
                             }
 
@@ -788,7 +788,7 @@ namespace DynamoBIMCookbook
                                         // folded into one quantity. Values that do not parse as
                                         // double are skipped.
                                         double totalValue = 0.0;
-                                        double double_;
+                                        double value;
                                         bool first = true;
                                         int averaged = 0;
                                         // Only this branch reads _ingCalcDef. It is non-null here
@@ -796,8 +796,8 @@ namespace DynamoBIMCookbook
                                         // GroupFormulas vertex was found.
                                         foreach (ODocument doc in ingredient.Value)
                                         {
-                                            double_ = 0.0;
-                                            if (Double.TryParse(doc[PropertyNames.Value].ToString(), out double_))
+                                            value = 0.0;
+                                            if (Double.TryParse(doc[PropertyNames.Value].ToString(), out value))
                                             {
                                                 string aggregateMethod = _ingCalcDef["Formula"].ToString();
                                                 // sum(), count() and countunityvalue() add the
@@ -808,21 +808,21 @@ namespace DynamoBIMCookbook
                                                 switch (aggregateMethod)
                                                 {
                                                     case "sum()":
-                                                        totalValue += double_;
+                                                        totalValue += value;
                                                         break;
                                                     case "count()":
-                                                        totalValue += double_;
+                                                        totalValue += value;
                                                         break;
                                                     case "avg()":
                                                         averaged++;
-                                                        totalValue += (double_ - totalValue) / averaged;
+                                                        totalValue += (value - totalValue) / averaged;
                                                         break;
                                                     case "countunityvalue()":
-                                                        totalValue += double_;
+                                                        totalValue += value;
                                                         break;
                                                     case "firstOf()":
                                                         if (first)
-                                                            totalValue = double_;
+                                                            totalValue = value;
                                                         first = false;
                                                         break;
                                                 }

@@ -129,19 +129,19 @@ namespace DynamoBIMCookbook
             Dictionary<string, ProcessedParameter> ProcessedParameters = new Dictionary<string, ProcessedParameter>();
             foreach (KeyValuePair<String, RevitParameter> kvp in Parameters)
             {
-                ProcessedParameter _RHPram = null;
+                ProcessedParameter _parameter = null;
                 // A parameter without a value is stored with the literal text "null", not a
                 // database null.
                 if (Values.ContainsKey(kvp.Key))
                 {
-                   _RHPram = new ProcessedParameter(ProcessedObject, kvp.Value, Values[kvp.Key]);
+                   _parameter = new ProcessedParameter(ProcessedObject, kvp.Value, Values[kvp.Key]);
                 }
                 else
                 {
-                  _RHPram = new ProcessedParameter(ProcessedObject, kvp.Value, "null");
+                  _parameter = new ProcessedParameter(ProcessedObject, kvp.Value, "null");
                 }
                 // Results are keyed by the new vertex RID, which is unique per created parameter.
-                if(_RHPram != null) ProcessedParameters.Add(_RHPram.RID, _RHPram);
+                if(_parameter != null) ProcessedParameters.Add(_parameter.RID, _parameter);
             }
             return ProcessedParameters;
         }
@@ -205,7 +205,7 @@ namespace DynamoBIMCookbook
                 // silently instead of raising an error.
                 if(ParametersByRecipeDict.ContainsKey(RecipeGuid))
                 {
-                    Dictionary<string, RevitParameter> _RHParameters = ParametersByRecipeDict[RecipeGuid];
+                    Dictionary<string, RevitParameter> _parameters = ParametersByRecipeDict[RecipeGuid];
                     foreach(KeyValuePair<string,ProcessedObject> kvp2 in kvp1.Value)
                     {
                         if (ValuesDict.ContainsKey(RecipeGuid))
@@ -214,7 +214,7 @@ namespace DynamoBIMCookbook
                             {
                                 try
                                 {
-                                    PrParams.Add(ByRevitParametersAndValues(kvp2.Value, _RHParameters, ValuesDict[RecipeGuid][kvp2.Key]));
+                                    PrParams.Add(ByRevitParametersAndValues(kvp2.Value, _parameters, ValuesDict[RecipeGuid][kvp2.Key]));
                                 }
                                 catch (Exception e)
                                 {

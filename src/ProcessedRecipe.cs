@@ -59,13 +59,13 @@ namespace DynamoBIMCookbook
         }
 
         /// <summary>
-        /// Associates an RObject with this Recipe
+        /// Associates a processed object with this Recipe
         /// </summary>
-        /// <param name="Recipe"></param>
-        internal  void AddObject(ProcessedObject Recipe)
+        /// <param name="Object"></param>
+        internal  void AddObject(ProcessedObject Object)
         {
             if (_connectedObjects == null) _connectedObjects = new List<ProcessedObject>();
-            _connectedObjects.Add(Recipe);
+            _connectedObjects.Add(Object);
         }
 
         /// <summary>
@@ -86,26 +86,26 @@ namespace DynamoBIMCookbook
             // Rebuilt from scratch on every call, so repeated collation does not accumulate
             // objects from earlier runs.
             _ObjectGroups = new CollateGroups();
-            foreach (ProcessedObject RHObj in _connectedObjects)
+            foreach (ProcessedObject processedObject in _connectedObjects)
             {
                 string ParameterSharedGuid = Definition.Parameter.SharedGuid;
                 // ParameterValue returns null when the object lacks this shared GUID; every
                 // connected object must carry the collate parameter, as a calculated one must.
-                string ParameterValue = (RHObj.ParameterValue(ParameterSharedGuid) ??
-                    throw new System.FormatException($"Object {RHObj.ObjectId} has no value of parameter {ParameterSharedGuid}")).Value;
+                string ParameterValue = (processedObject.ParameterValue(ParameterSharedGuid) ??
+                    throw new System.FormatException($"Object {processedObject.ObjectId} has no value of parameter {ParameterSharedGuid}")).Value;
                 // Objects with equal parameter values share one group, e.g. three walls with
                 // values A, B, A give two groups holding two and one objects.
                 if (!_ObjectGroups.ContainsKey(ParameterValue))
                 {
                     CollateGroup _group = new CollateGroup(ParameterValue);
                     _ObjectGroups.Add(ParameterValue, _group);
-                    _group.AddObject(RHObj);
+                    _group.AddObject(processedObject);
                 }
                 else
                 {
                     
                     CollateGroup _group = _ObjectGroups[ParameterValue];
-                    _group.AddObject(RHObj);
+                    _group.AddObject(processedObject);
                 }
             }
         }
@@ -130,7 +130,7 @@ namespace DynamoBIMCookbook
                 {
                     // AutoCollate rebuilds the groups on each pass, so repeating it per object
                     // gives the same result as one call.
-                    foreach (ProcessedObject RHObj in _connectedObjects)
+                    foreach (ProcessedObject processedObject in _connectedObjects)
                     {
                         // Groups are built on the Recipe argument, but the loop below reads this
                         // instance's _ObjectGroups; the two must be the same object for grouping
@@ -148,13 +148,13 @@ namespace DynamoBIMCookbook
                 // three objects and two ingredients give six results.
                 if (_collate == null)
                 {
-                    foreach (ProcessedObject RHObj in _connectedObjects)
+                    foreach (ProcessedObject processedObject in _connectedObjects)
                     {
                         ProcessedIngredient _PrIngredient = new ProcessedIngredient(Recipe, _ingredient);
                         PrIngredients.Add(_PrIngredient);
                         // Each object's own processed ingredient starts its own series, so the
                         // flag is true for every object.
-                        _PrIngredient.Calculation(_ingredient.Calculation, RHObj, true);
+                        _PrIngredient.Calculation(_ingredient.Calculation, processedObject, true);
                     }       
                 }
                 else if (_collate.AutoCollate)
@@ -165,7 +165,7 @@ namespace DynamoBIMCookbook
                     {
                         bool first = true;                                             
                         ProcessedIngredient _PrIngredient = null;
-                        foreach (ProcessedObject RHObj in objGroup.Value.Objects)
+                        foreach (ProcessedObject processedObject in objGroup.Value.Objects)
                         {
                             // The first object in a group creates the processed ingredient; later
                             // objects add to that same instance with first set to false.
@@ -174,7 +174,7 @@ namespace DynamoBIMCookbook
                                 _PrIngredient = new ProcessedIngredient(Recipe, _ingredient);
                                 PrIngredients.Add(_PrIngredient);
                             }
-                            _PrIngredient.Calculation(_ingredient.Calculation, RHObj, first);
+                            _PrIngredient.Calculation(_ingredient.Calculation, processedObject, first);
                             first = false;
                     
                         }        
@@ -186,14 +186,14 @@ namespace DynamoBIMCookbook
                     // a single processed ingredient per ingredient.
                     bool first = true;
                     ProcessedIngredient _PrIngredient = null;
-                    foreach (ProcessedObject RHObj in _connectedObjects)
+                    foreach (ProcessedObject processedObject in _connectedObjects)
                     {
                         if(first)
                         {
                             _PrIngredient = new ProcessedIngredient(Recipe, _ingredient);
                             PrIngredients.Add(_PrIngredient);
                         }
-                        _PrIngredient.Calculation(_ingredient.Calculation, RHObj, first);
+                        _PrIngredient.Calculation(_ingredient.Calculation, processedObject, first);
                         first = false;
                     }
                 }

@@ -40,7 +40,7 @@ namespace DynamoBIMCookbook
     /// </summary>
     public class Recipe : baseItem
     {
-        #region public properpes
+        #region public properties
         /// <summary>
         /// the Recipe Code
         /// </summary>

@@ -39,7 +39,7 @@ namespace DynamoBIMCookbook
                     // The cast requires Index to be stored as an integer; another numeric type
                     // throws.
                     int CollateIndex = (int)CollateModelEdges[0]["Index"];
-                    string RCodeQuery = CRUD.SelectVerticiOnIn(EdgeClassNames.CollatedOn, Collator.ORID);
+                    string RCodeQuery = CRUD.SelectVerticesOnIn(EdgeClassNames.CollatedOn, Collator.ORID);
                
                     List<ODocument> CollateRCodes = owner.Database.Query(RCodeQuery);
                     if (CollateRCodes.Count > 0)

@@ -179,7 +179,7 @@ namespace DynamoBIMCookbook
 
         /// <summary>
         /// Look for all the <see cref="RevitParameter"/>
-        /// for the recipe and pairing with the <see cref="CADParameter"/>
+        /// for the recipe and pairing with the <see cref="RevitCADParameter"/>
         /// </summary>
         /// <param name="Recipe"></param>
         /// <returns></returns>
@@ -272,7 +272,7 @@ namespace DynamoBIMCookbook
 
         /// <summary>
         /// Look for all the <see cref="RevitParameter"/>
-        /// for the recipe and pairing with the <see cref="CADParameter"/>
+        /// for the recipe and pairing with the <see cref="RevitCADParameter"/>
         /// </summary>
         /// <param name="Recipe"></param>
         /// <returns></returns>
@@ -347,7 +347,7 @@ namespace DynamoBIMCookbook
 
         /// <summary>
         /// Look for all the <see cref="RevitParameter"/>
-        /// for the recipe and pairing with the <see cref="CADParameter"/>
+        /// for the recipe and pairing with the <see cref="RevitCADParameter"/>
         /// based on the sequence of recipes (the first in list has highest
         /// priority) to make sure that <see cref="RevitParameter"/>
         /// are defined by recipe matching value (which is used for gathering

@@ -66,7 +66,7 @@ namespace DynamoBIMCookbook
             List<ODocument> Collation = Book.Database.Query(sql);
             if (Collation.Count > 0 )
             {
-                _groupFormula = Collation[0]["Formula"].ToString();
+                _groupFormula = Collation[0][PropertyNames.Form].ToString();
             }
             else
                 _groupFormula = "";
@@ -182,7 +182,7 @@ namespace DynamoBIMCookbook
             if (Recipe != null)
             {
                 List<Ingredient> iResult = new List<Ingredient>();
-                string traverse = CRUD.Traverse(Recipe.RID, new List<string>() { "Needs" },true,false);
+                string traverse = CRUD.Traverse(Recipe.RID, new List<string>() { EdgeClassNames.Needs },true,false);
                 List<ODocument> result = Recipe.Owner.Database.Query(traverse);
                 foreach (ODocument element in result)
                 {

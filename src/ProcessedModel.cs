@@ -472,7 +472,7 @@ namespace DynamoBIMCookbook
 
                     int headerEndColumn = 16;
                     // Both header rows, 2 and 3, get the Headers style across columns 1 to 16.
-                    worksheet.Cells[2, 1, rowHeader, headerEndColumn].StyleName = "Headers";
+                    worksheet.Cells[rowOffset, 1, rowHeader, headerEndColumn].StyleName = "Headers";
 
                     //The data
                     rowHeader++;
@@ -574,12 +574,12 @@ namespace DynamoBIMCookbook
 
                     //Get all processed ingredients &  distribute them over the codes & add them
 
-                    List<ODocument> processedIngredients = Book.Database.Select().From("ProcessedIngredients").OrderBy(PropertyNames.EstimateCode).ToList();
+                    List<ODocument> processedIngredients = Book.Database.Select().From(VertexClassNames.PIngredient).OrderBy(PropertyNames.EstimateCode).ToList();
                     foreach (ODocument processedIngredient in processedIngredients)
                     {
                         //find the corresponding group
                         //Give group the ingredient
-                        string ec = (string)processedIngredient["EstimateCode"];
+                        string ec = (string)processedIngredient[PropertyNames.EstimateCode];
                         string ic = (string)processedIngredient["InternalCode"];
                         // InternalCode needs at least four dot-separated parts, or indexing
                         // throws. Part 0 is dropped here, e.g. "a.b.c.d" becomes "b.c.d". Part 0
@@ -667,7 +667,7 @@ namespace DynamoBIMCookbook
                     worksheet.Cells[rowHeader, 16].Value = "Berekening";
 
                     int headerEndColumn = 16;
-                    worksheet.Cells[1, 1, rowHeader, headerEndColumn].StyleName = "Headers";
+                    worksheet.Cells[rowOffset, 1, rowHeader, headerEndColumn].StyleName = "Headers";
 
                     //Write the tree to excel
                     rowHeader += 2;
@@ -799,7 +799,7 @@ namespace DynamoBIMCookbook
                                             value = 0.0;
                                             if (Double.TryParse(doc[PropertyNames.Value].ToString(), out value))
                                             {
-                                                string aggregateMethod = _ingCalcDef["Formula"].ToString();
+                                                string aggregateMethod = _ingCalcDef[PropertyNames.Form].ToString();
                                                 // sum(), count() and countunityvalue() add the
                                                 // value (a stored count adds to the total count),
                                                 // avg() averages the values. firstOf() keeps only

@@ -333,7 +333,7 @@ namespace DynamoBIMCookbook
             
             bool found = false;
             int index = 0;
-            Header paramTree = null;
+            Header childHeader = null;
             if (_children != null)
             {
                 while (!found && index < _children.Count)
@@ -343,8 +343,8 @@ namespace DynamoBIMCookbook
                     childCode = childCode.Substring(0, childCode.Length - 1);
                     if (Code.Substring(0,childCode.Length).Equals(childCode))
                     {
-                        paramTree = _children[index].FindChild(Code);
-                        if (paramTree != null) return paramTree;
+                        childHeader = _children[index].FindChild(Code);
+                        if (childHeader != null) return childHeader;
                     }
                     index++;
                 }

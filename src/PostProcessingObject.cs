@@ -29,7 +29,7 @@ namespace DynamoBIMCookbook{
                     if (rawObjectRecipe.Count > 0)
                     {
                         // An OrientDB traverse returns its start record first, the object itself;
-                        // it is dropped, and whatever then sits at index 0 is taken as the recipe.
+                        // it is dropped, and an object with nothing left has no recipe.
                         if (rawObjectRecipe[0].OClassName == VertexClassNames.PObject)
                             rawObjectRecipe.RemoveAt(0);
                         if (rawObjectRecipe.Count == 0)
